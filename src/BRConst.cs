@@ -1,4 +1,3 @@
-using GenUtils;
 
 namespace BackupAndRestoreDb
 {

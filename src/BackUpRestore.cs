@@ -14,17 +14,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 using GenericUtilsNet;
-using _BRIVOLIA.Utils;
-using _BRIVOLIAUtils;
-using _BRIVOLIALogger;
-using _BRIVOLIACrypto;
-using SOLLAVEX.BackupRestore;
-using _BRIVOLIALicenseWrapper;
-using _BRIVOLIA.Drive;
 
-using _BRIVOLIAReportLib;
-using _3CXPSCOMCPP2;
-using _BRIVOLIAErrorReportLib;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using System.Linq;

@@ -526,7 +526,7 @@ namespace BackupAndRestoreDb
 
         private void genSupInfobutton_Click( object sender, EventArgs e )
         {
-            string iniPath = Path.Combine( _controller._appDataPath, @"Bin\brivoliaLogger.ini" );
+            string iniPath = Path.Combine( _controller._appDataPath, @"Bin\BRIVOLIALogger.ini" );
             string logLevelStr = Inifiles.GetKeyValue( "General", "LogLevel", iniPath );
             // Only a LogLevel of "3" (surrounding whitespace ignored) skips the warning. An empty
             // value also triggers it.

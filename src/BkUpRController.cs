@@ -5,7 +5,6 @@ using System.Threading;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Drawing;
-using ICSharpCode.SharpZipLib.Checksums;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
 using System.Globalization;
@@ -1073,7 +1072,7 @@ namespace BackupAndRestoreDb
                 try
                 {
                     CallLogsLib.CallLogIface cl = new CallLogsLib.CallLogIface();
-                    cl.SetConxString(GenericUtilsNet.InifileSettings.GetDBConxString());
+                    cl.SetConxString(AppContext.GetConnectionStr());
                     // This thread's culture is set again, because code in this block may have
                     // changed it.
                     Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
@@ -1159,11 +1158,11 @@ namespace BackupAndRestoreDb
                 // The tunnel ini is added with no File.Exists check, so if it is missing, the
                 // caller's handler marks the backup failed. The other two ini files are optional.
                 FolderZipper.ZipUtility.AddEntry("BRIVOLIATunnel.ini", pth);
-                pth = Path.Combine(_appDataPath, @"Bin\brivoliaLogger.ini");
+                pth = Path.Combine(_appDataPath, @"Bin\BRIVOLIALogger.ini");
                 if (File.Exists(pth))
                 {
-                    _form.AddMessToFilesListView("Saving brivoliaLogger.ini...");
-                    FolderZipper.ZipUtility.AddEntry("brivoliaLogger.ini", pth);
+                    _form.AddMessToFilesListView("Saving BRIVOLIALogger.ini...");
+                    FolderZipper.ZipUtility.AddEntry("BRIVOLIALogger.ini", pth);
                 }
                 pth = Path.Combine(_appDataPath, @"Bin\brivolia.assistant.config.ini");
                 if (File.Exists(pth))
@@ -1482,12 +1481,12 @@ namespace BackupAndRestoreDb
                                 // For old backups this ini is saved to temp for
                                 // RestoreParametersFromIni. fullDirPath is not changed here, so
                                 // the write below uses the path from the entry before it.
-                                if (_bigVersNumer < 7 && theEntry.Name.ToLower().Equals("3cxphonesystem.ini"))
+                                if (_bigVersNumer < 7 && theEntry.Name.ToLower().Equals("brivoliaphonesystem.ini"))
                                 {
                                     _iniPath = Path.Combine(Path.GetTempPath(), theEntry.Name);
                                 }
-                                else if ((theEntry.Name.ToLower().Equals("3cxtunnel.ini") && Utilities.IsGreaterOrEqThanRestoredVers(_bigVersNumer, _longVers, 70396))
-                                        || theEntry.Name.ToLower().Equals("3cxphonesystem.ini"))
+                                else if ((theEntry.Name.ToLower().Equals("brivoliatunnel.ini") && Utilities.IsGreaterOrEqThanRestoredVers(_bigVersNumer, _longVers, 70396))
+                                        || theEntry.Name.ToLower().Equals("brivoliaphonesystem.ini"))
                                 {
                                     // The tunnel ini from backups at or after this version, and
                                     // the phone system ini from any version, are not restored.
@@ -1622,7 +1621,7 @@ namespace BackupAndRestoreDb
                 // Cleared first, so a failure here does not make the restore run again.
                 _restoreCallHist = false;
                 CallLogsLib.CallLogIface cl = new CallLogsLib.CallLogIface();
-                cl.SetConxString(GenericUtilsNet.InifileSettings.GetDBConxString());
+                cl.SetConxString(AppContext.GetConnectionStr());
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
                 // The tables are cleared before the restore. If the connection is not valid
                 // afterwards, one more try is made. The restore is still attempted, and its

@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using GenericUtilsNet;
 using cmStatus;
 using TCX.Configuration;
-using LibLog;
 
 namespace BackupAndRestoreDb
 {
@@ -24,7 +23,7 @@ namespace BackupAndRestoreDb
         XmlTextWriter xmlWriter;
         BkRInterface _form;
         string _appDataPath;
-        string _licFilePath = @"Bin\license\3CXLicense.bin";
+        string _licFilePath = @"Bin\license\BRIVOLIALicense.bin";
         bool _inclPrompts;
         bool _genSupport;
         int _prmCount;

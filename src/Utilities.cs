@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Xml;
-using Logger;
 using System.Text.RegularExpressions;
 using FolderZipper;
 using GenericUtilsNet;
@@ -1811,11 +1810,11 @@ This is a list of rules that could not be converted.";
             // update listen ip in bridge ini
             try
             {
-                prev = Inifiles.GetKeyValue("Bridge", "ListenIP", Path.Combine(AppPath, "Bin\\3CXTunnel.ini"));
+                prev = Inifiles.GetKeyValue("Bridge", "ListenIP", Path.Combine(AppPath, "Bin\\BRIVOLIATunnel.ini"));
                 if (!IsLocalIP(prev))
                 {
-                    Log.Info("Changing Listen IP in 3CXTunnel.ini");
-                    Inifiles.WritePrivateProfileStr("Bridge", "ListenIP", Utilities.FirstAvIp, Path.Combine(AppPath, "Bin\\3CXTunnel.ini"));
+                    Log.Info("Changing Listen IP in BRIVOLIATunnel.ini");
+                    Inifiles.WritePrivateProfileStr("Bridge", "ListenIP", Utilities.FirstAvIp, Path.Combine(AppPath, "Bin\\BRIVOLIATunnel.ini"));
                 }
             }
             catch (Exception ex)
@@ -1836,16 +1835,16 @@ This is a list of rules that could not be converted.";
             CheckUpdateLocIpPrm(ps, "CMEXTERNALINTERFACE");
             CheckUpdateLocIpPrm(ps, "FAXSERVERHOST");
 
-            // now update fax server host in 3cxlogger.ini
+            // now update fax server host in BRIVOLIALogger.ini
             try
             {
-                prev = Inifiles.GetKeyValue("Fax", "ServerHost", Path.Combine(AppPath, "Bin\\3cxLogger.ini"));
+                prev = Inifiles.GetKeyValue("Fax", "ServerHost", Path.Combine(AppPath, "Bin\\BRIVOLIALogger.ini"));
 
                 if (!IsLocalIP(prev))
                 {
-                    Log.Info("Changing the fax server host in 3cxLogger.ini section FAX key ServerHost");
+                    Log.Info("Changing the fax server host in BRIVOLIALogger.ini section FAX key ServerHost");
 
-                    Inifiles.WritePrivateProfileStr("Fax", "ServerHost", FirstAvIp, Path.Combine(AppPath, "Bin\\3cxLogger.ini"));
+                    Inifiles.WritePrivateProfileStr("Fax", "ServerHost", FirstAvIp, Path.Combine(AppPath, "Bin\\BRIVOLIALogger.ini"));
                 }
             }
             catch (Exception ex)
