@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using GenericUtilsNet;
+using Xunit;
+
+// The jobs share the program's static state (install path, phone system, log), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BackupAndRestoreDb.Tests
+{
+    /// <summary>
+    /// A new temporary installation for a test: Bin with the stand-in installation's files and the
+    /// data folder the backup reads, a newly installed phone system; the program is pointed at it
+    /// the way Program.Main does.
+    /// </summary>
+    static class Install
+    {
+        public static string Make()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "alviTia" + Guid.NewGuid().ToString("N"));
+            string bin = Path.Combine(root, "Bin");
+            Directory.CreateDirectory(bin);
+            Directory.CreateDirectory(Path.Combine(root, "Data", "Http", "Interface", "ivr"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIVOLIATunnel.ini"), Path.Combine(bin, "BRIVOLIATunnel.ini"));
+            GlobalProperties.SetProgramsPath(bin, false);
+            return root;
+        }
+
+        /// <summary>Runs the hidden console front end as Program.Main does and returns what it printed.</summary>
+        public static string Hidden(params string[] args)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                bool initialized = true;
+                BackupAndRestoreConsole.BackUpRestore front = new BackupAndRestoreConsole.BackUpRestore(ref initialized);
+                Assert.True(initialized);
+                front.LoadArgs(args);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+    }
+}
