@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using TCX.Configuration;
@@ -57,6 +58,118 @@ namespace BackupAndRestoreDb.Tests
 
             Assert.Contains("Please provide a valid file path", output);
             Assert.False(Directory.Exists(Path.Combine(root, "missing")));
+        }
+
+        /// <summary>A system with parameters, a codec, an extension with a password and a phone-book entry.</summary>
+        static void Configure()
+        {
+            Install.Make();
+            PhoneSystem ps = PhoneSystem.Root;
+            foreach (string name in new[] { "BUILD", "DEFAULTLOCALIP", "MUSICONHOLDFILE", "WEBSERVERPASS", "WEBSERVERUSER", "MYPARAM" })
+            {
+                Parameter prm = ps.CreateParameter();
+                prm.Name = name;
+                prm.Value = name.ToLower();
+                prm.Save();
+            }
+            Codec codec = ps.CreateCodec();
+            codec.Name = "G711";
+            codec.Save();
+            Tenant tenant = ps.GetTenants()[0];
+            Extension ext = tenant.CreateExtension();
+            ext.Number = "100";
+            ext.AuthID = "100";
+            ext.AuthPassword = "secret";
+            ext.Save();
+            PhoneBookEntry entry = tenant.CreatePhoneBookEntry();
+            entry.FirstName = "Bob";
+            entry.PhoneNumber = "555";
+            entry.Save();
+        }
+
+        /// <summary>Writes the database XML as BkUpDB does; ok is what Save says.</summary>
+        static XmlDocument Write(bool prompts, bool genSupport, out bool ok)
+        {
+            MemoryStream stream = new MemoryStream();
+            XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
+            ok = new ObjectModelToXml(writer, new Recorder { InclVoicePropts = prompts }, GenericUtilsNet.GlobalProperties.AppDataPath, prompts).Save(genSupport);
+            writer.Flush();
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(Encoding.UTF8.GetString(stream.ToArray()).TrimStart('\uFEFF'));
+            return doc;
+        }
+
+        static string[] Parameters(XmlDocument doc)
+        {
+            return doc.SelectNodes("/PhoneSystem/Parameters/Parameter/Name").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
+        }
+
+        [Theory]
+        [InlineData(false, new[] { "WEBSERVERPASS", "WEBSERVERUSER", "MYPARAM" })]
+        [InlineData(true, new[] { "MUSICONHOLDFILE", "WEBSERVERPASS", "WEBSERVERUSER", "MYPARAM" })]
+        public void Backup_LeavesOutMachineParametersAndMusicOnHoldWithoutPrompts(bool prompts, string[] written)
+        {
+            Configure();
+            bool ok;
+
+            XmlDocument doc = Write(prompts, false, out ok);
+
+            Assert.True(ok);
+            Assert.Equal(written, Parameters(doc));
+            Assert.Equal("secret", doc.SelectSingleNode("//Extension/AuthPassword").InnerText);
+        }
+
+        [Fact]
+        public void SupportCopy_LeavesOutWebServerCredentialsAndPasswords()
+        {
+            Configure();
+            bool ok;
+
+            XmlDocument doc = Write(false, true, out ok);
+
+            Assert.True(ok);
+            Assert.Equal(new[] { "MYPARAM" }, Parameters(doc));
+            Assert.Equal("", doc.SelectSingleNode("//Extension/AuthPassword").InnerText);
+            Assert.Equal("100", doc.SelectSingleNode("//Extension/AuthID").InnerText);
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("/PhoneSystem/Parameters/Parameter[1]")]
+        [InlineData("/PhoneSystem/Codecs")]
+        [InlineData("//Tenant/DN/*[1]")]
+        [InlineData("//Tenant/PhoneBookEntries/*[1]")]
+        public void IsBackupInvalid_CountsWhatWasWritten(string missing)
+        {
+            Configure();
+            MemoryStream stream = new MemoryStream();
+            XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
+            ObjectModelToXml backup = new ObjectModelToXml(writer, new Recorder(), GenericUtilsNet.GlobalProperties.AppDataPath, false);
+            Assert.True(backup.Save(false));
+            XmlDocument doc = new XmlDocument();
+            stream.Position = 0;
+            doc.Load(stream);
+            if (missing != null)
+            {
+                XmlNode node = doc.SelectSingleNode(missing);
+                node.ParentNode.RemoveChild(node);
+            }
+            MemoryStream changed = new MemoryStream();
+            doc.Save(changed);
+
+            Assert.Equal(missing != null, backup.IsBackupInvalid(changed));
+        }
+
+        [Fact]
+        public void Backup_OfASystemWithNoTenantIsInvalid()
+        {
+            Install.Make();
+            PhoneSystem.Root.GetTenants()[0].Delete();
+            bool ok;
+
+            Write(false, false, out ok);
+
+            Assert.False(ok);
         }
     }
 }

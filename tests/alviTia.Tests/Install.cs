@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
 using GenericUtilsNet;
 using Xunit;
 
@@ -45,5 +48,28 @@ namespace BackupAndRestoreDb.Tests
             }
             return output.ToString();
         }
+    }
+
+    /// <summary>A front end for driving the controller directly: it records every message and never blocks.</summary>
+    class Recorder : BkRInterface
+    {
+        public readonly List<string> Messages = new List<string>();
+        public bool InclVoicePropts { get; set; }
+        public bool InclCallRecording { get { return false; } }
+        public bool InclVoiceMail { get { return false; } }
+        public bool InclCallHist { get { return false; } }
+        public bool InclFirmware { get { return false; } }
+        public bool ActiveSync { get { return false; } }
+        public bool HasInterface { get { return false; } }
+        public void AddMessToDbListView(string mess) { lock (Messages) Messages.Add(mess); }
+        public void AddMessToFilesListView(string mess) { AddMessToDbListView(mess); }
+        public void AddFinishMessage(string mess, Color c, FontStyle fs, Font f) { AddMessToDbListView(mess); }
+        public void SetStatusMessage(string mess) { AddMessToDbListView(mess); }
+        public void ShowMessageBox(string mess, MessageBoxIcon iconType) { AddMessToDbListView(mess); }
+        public void SetProgressVisible(bool visible, bool nonEnding, string str) { }
+        public void SetProgressionValue(int value) { }
+        public void SetFileProgressVisible(bool visible, bool nonEnding, string str) { }
+        public void SetFileProgressValue(int value) { }
+        public void OperationCompleted() { }
     }
 }
