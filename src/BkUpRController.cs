@@ -1479,11 +1479,10 @@ namespace BackupAndRestoreDb
                             if (!theEntry.IsDirectory)
                             {
                                 // For old backups this ini is saved to temp for
-                                // RestoreParametersFromIni. fullDirPath is not changed here, so
-                                // the write below uses the path from the entry before it.
+                                // RestoreParametersFromIni.
                                 if (_bigVersNumer < 7 && theEntry.Name.ToLower().Equals("brivoliaphonesystem.ini"))
                                 {
-                                    _iniPath = Path.Combine(Path.GetTempPath(), theEntry.Name);
+                                    fullDirPath = _iniPath = Path.Combine(Path.GetTempPath(), theEntry.Name);
                                 }
                                 else if ((theEntry.Name.ToLower().Equals("brivoliatunnel.ini") && Utilities.IsGreaterOrEqThanRestoredVers(_bigVersNumer, _longVers, 70396))
                                         || theEntry.Name.ToLower().Equals("brivoliaphonesystem.ini"))

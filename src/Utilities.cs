@@ -1156,6 +1156,7 @@ This is a list of rules that could not be converted.";
                 Parameter echotestPrm = ps.GetParameterByName("ECHOTEST");
                 if (echotestPrm == null)
                 {
+                    echotestPrm = ps.CreateParameter();
                     echotestPrm.Name = "ECHOTEST";
                     echotestPrm.Description = "Echo Test Extension used to test echo, delay and round trip timing";
                     echotestPrm.Type = TCX.Configuration.ParameterType.NUMBER;

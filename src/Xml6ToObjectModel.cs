@@ -1359,7 +1359,7 @@ namespace BackupAndRestoreDb
 		/// <summary>
 		/// This runs after all DN imports, so inbound routing can point to queues, ring groups and
 		/// IVRs. Each line gets one rule for office hours and one for out-of-office hours, both
-		/// built from its inbound rule row.
+		/// built from its inbound rule row, then two for each inboundruledid row of its gateway.
 		/// </summary>
 		private void ImportExternalLineForwards()
 		{
@@ -1380,6 +1380,7 @@ namespace BackupAndRestoreDb
 							ImportExternalLineForwards(externalLine, inboundruleNode, (List<TCX.Configuration.ExternalLineRule>)routingRules);
 						}
 						XmlNode gatewayNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='externalline']/row[field[@name='idexternalline']/.='{0}']/field[@name='fkidgateway']", idExternalLine));
+						ImportExternalLineDIDRules(externalLine, xmlDoc.SelectNodes(String.Format("doc/data/Db/table[@name='inboundruledid']/row[field[@name='fkidgateway']/.='{0}']", gatewayNode.InnerText)), routingRules, DID);
 
 						// If no rules were built, nothing is changed on the line. When rules
 						// exist, DIDNumbers is set to the comma-joined DID list, and an empty list
@@ -3337,7 +3338,7 @@ namespace BackupAndRestoreDb
 		/// mappings.table has one entry per line; blank lines and lines starting with # are
 		/// ignored. A "class:Class,table" line opens a section. Each following
 		/// "Property,field[,custom[,ref...]]" line maps a property, with up to three foreign
-		/// references of the form local,table,key and an optional \condition\.
+		/// references of the form table,key,local and an optional \condition\.
 		/// </summary>
 		private void LoadMappings()
 		{

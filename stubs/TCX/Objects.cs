@@ -132,9 +132,13 @@ namespace TCX.Configuration
         public GroupProperty CreateProperty() { return Own(new GroupProperty()); }
         public GroupProperty[] GetProperties() { return Items<GroupProperty>(); }
 
+        /// <summary>
+        /// Names match whatever their case: the program stores the management group's rights as
+        /// "AssistantRights" and the group-rights conversion looks them up as "ASSISTANTRIGHTS".
+        /// </summary>
         public GroupProperty GetPropertyByName(string name)
         {
-            return GetProperties().FirstOrDefault(p => p.Name == name);
+            return GetProperties().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         }
     }
 

@@ -539,7 +539,11 @@ namespace TCX.Configuration
             return ps;
         }
 
-        /// <summary>A newly installed system: one tenant, the VERSION parameter and the system prompt set.</summary>
+        /// <summary>
+        /// A newly installed system: one tenant with the park extensions of the default park and
+        /// unpark codes (*0 and *1, the ones a restore makes when the PARK and UNPARK parameters
+        /// are missing), the VERSION parameter and the system prompt set.
+        /// </summary>
         static PhoneSystem Installed()
         {
             PhoneSystem ps = new PhoneSystem();
@@ -547,6 +551,10 @@ namespace TCX.Configuration
 
             Tenant tenant = ps.CreateTenant();
             tenant.Name = "default";
+            ParkExtension park = tenant.CreateParkExtension();
+            park.Number = "*0";
+            ParkExtension unpark = tenant.CreateParkExtension();
+            unpark.Number = "*1";
 
             Parameter version = ps.CreateParameter();
             version.Name = "VERSION";
@@ -565,6 +573,8 @@ namespace TCX.Configuration
             // Kept in memory until the first Save writes the file.
             int gen = ++ps.generation;
             ps.Put(tenant, gen);
+            ps.Put(park, gen);
+            ps.Put(unpark, gen);
             ps.Put(version, gen);
             ps.Put(prompts, gen);
             return ps;

@@ -24,6 +24,8 @@ namespace BackupAndRestoreDb.Tests
             string bin = Path.Combine(root, "Bin");
             Directory.CreateDirectory(bin);
             Directory.CreateDirectory(Path.Combine(root, "Data", "Http", "Interface", "ivr"));
+            Directory.CreateDirectory(Path.Combine(root, "Data", "Http", "Interface", "provisioning"));
+            Directory.CreateDirectory(Path.Combine(root, "Data", "LocalPhoneDevices"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIVOLIATunnel.ini"), Path.Combine(bin, "BRIVOLIATunnel.ini"));
             GlobalProperties.SetProgramsPath(bin, false);
             return root;
