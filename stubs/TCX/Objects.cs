@@ -629,7 +629,7 @@ namespace TCX.Configuration
         public string Custom { get; set; } = "";
     }
 
-    /// <summary>An entry of the system's gateway parameter catalogue (a new installation has none).</summary>
+    /// <summary>An entry of the system's gateway parameter catalogue.</summary>
     [Serializable]
     public class GatewayParameter : ConfigObject
     {
@@ -638,7 +638,7 @@ namespace TCX.Configuration
         public string Name { get; set; } = "";
     }
 
-    /// <summary>An entry of the system's gateway parameter value catalogue (a new installation has none).</summary>
+    /// <summary>An entry of the system's gateway parameter value catalogue.</summary>
     [Serializable]
     public class GatewayParameterValue : ConfigObject
     {

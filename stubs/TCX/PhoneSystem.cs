@@ -542,7 +542,7 @@ namespace TCX.Configuration
         /// <summary>
         /// A newly installed system: one tenant with the park extensions of the default park and
         /// unpark codes (*0 and *1, the ones a restore makes when the PARK and UNPARK parameters
-        /// are missing), the VERSION parameter and the system prompt set.
+        /// are missing), the VERSION parameter, the system prompt set and the gateway parameter catalogue.
         /// </summary>
         static PhoneSystem Installed()
         {
@@ -570,8 +570,17 @@ namespace TCX.Configuration
             prompts.CultureCode = "en-us";
             prompts.PromptSetType = PromptSetType.PS_Sys;
 
+            // The gateway parameter catalogue: the parameters and values the program names itself.
+            List<ConfigObject> catalogue = new List<ConfigObject>();
+            foreach (string name in new[] { "FromUserPart", "FromDisplayName", "RemotePartyIDCallingPartyDisplayName", "RemotePartyIDCallingPartyUserPart", "RemotePartyIDCallingPartyHostPart" })
+                catalogue.Add(ps.Adopt(new GatewayParameter { Name = name }));
+            foreach (string name in new[] { "$OutboundCallerId", "$GWHostPort" })
+                catalogue.Add(ps.Adopt(new GatewayParameterValue { Name = name }));
+
             // Kept in memory until the first Save writes the file.
             int gen = ++ps.generation;
+            foreach (ConfigObject o in catalogue)
+                ps.Put(o, gen);
             ps.Put(tenant, gen);
             ps.Put(park, gen);
             ps.Put(unpark, gen);

@@ -50,7 +50,9 @@ namespace BackupAndRestoreDb.Tests
             Fill(ps.CreatePromptSet(), s => { s.PromptSetName = "Custom"; s.Folder = "custom1"; s.PromptSetType = PromptSetType.PS_Cust;
                 s.Prompts = new[] { Fill(s.CreatePrompt(), p => { p.ID = "1"; p.Filename = "hello.wav"; p.Transcription = "Hello"; }) }; s.Save(); });
             Gateway gw = Fill(ps.CreateGateway(), g => { g.Name = "GW1"; g.Type = GatewayType.SIP; g.Host = "gw.example.org"; g.Codecs = new[] { codec }; g.VariableChoices["Region"] = "EU"; g.Save(); });
-            VoipProvider vp = Fill(ps.CreateVoipProvider(), v => { v.Name = "VP1"; v.Host = "sip.example.net"; v.AuthID = "user"; v.Save(); });
+            VoipProvider vp = Fill(ps.CreateVoipProvider(), v => { v.Name = "VP1"; v.Host = "sip.example.net"; v.AuthID = "user";
+                v.OutboundParams = new[] { Fill(v.CreateGatewayParameterBinding(), b => { b.Param = ps.GetGatewayParameterByName("FromDisplayName"); b.Value = ps.GetGatewayParameterValueByName("$OutboundCallerId"); }) };
+                v.Save(); });
 
             t.OfficeHoursRanges = new[] { Fill(t.CreateHoursRange(), h => { h.StartTime = new DateTime(2000, 1, 3, 9, 0, 0); h.EndTime = h.StartTime.AddHours(8); h.DayOfWeek = DayOfWeek.Monday; }) };
             t.Save();
@@ -143,6 +145,7 @@ namespace BackupAndRestoreDb.Tests
             Assert.Contains("Data has been successfully applied", output);
             Assert.DoesNotContain("Exception", output);
             Assert.Contains("Operation Successful", Install.Hidden("hidden", "backup", second, "/voicemails", "/voiceprompts"));
+            Assert.Contains(Objects(first), o => o.Contains("FromDisplayName"));
             Assert.Equal(Objects(first), Objects(second));
             Assert.All(Files, f => Assert.Equal(f, File.ReadAllText(InRoot(root, f))));
             Assert.True(File.Exists(InRoot(root, @"Data\Http\Interface\provisioning\TcxProvFiles\100.xml")));
