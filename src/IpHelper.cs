@@ -20,29 +20,18 @@ namespace BackupAndRestoreDb
 
         public enum TcpTableType
         {
-            BasicListener,
-            BasicConnections,
-            BasicAll,
-            OwnerPidListener,
-            OwnerPidConnections,
-            OwnerPidAll,
-            OwnerModuleListener,
-            OwnerModuleConnections,
-            OwnerModuleAll
+            OwnerPidAll = 5
         }
 
         public enum UDP_TABLE_CLASS
         {
-            UDP_TABLE_BASIC,
-            UDP_TABLE_OWNER_PID,
-            UDP_TABLE_OWNER_MODULE
+            UDP_TABLE_OWNER_PID = 1
         }
 
         [StructLayout(LayoutKind.Sequential)]
         public struct TcpTable
         {
             public uint length;
-            public TcpRow row;
         }
 
         [StructLayout(LayoutKind.Sequential)]
