@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Text;
 using System.Windows.Forms;
+using ICSharpCode.SharpZipLib.Zip;
 using GenericUtilsNet;
 using Xunit;
 
@@ -29,6 +33,33 @@ namespace BackupAndRestoreDb.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIVOLIATunnel.ini"), Path.Combine(bin, "BRIVOLIATunnel.ini"));
             GlobalProperties.SetProgramsPath(bin, false);
             return root;
+        }
+
+        /// <summary>Writes a zip at path from entry names and their texts, given in pairs.</summary>
+        public static string Zip(string path, params string[] entries)
+        {
+            using (ZipOutputStream z = new ZipOutputStream(File.Create(path)))
+                for (int i = 0; i < entries.Length; i += 2)
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(entries[i + 1]);
+                    z.PutNextEntry(new ZipEntry(entries[i]));
+                    z.Write(bytes, 0, bytes.Length);
+                }
+            return path;
+        }
+
+        /// <summary>Calls a private instance method; what it throws comes out as itself.</summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            try
+            {
+                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         /// <summary>Runs the hidden console front end as Program.Main does and returns what it printed.</summary>

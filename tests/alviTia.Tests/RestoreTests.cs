@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Xml;
-using ICSharpCode.SharpZipLib.Zip;
 using TCX.Configuration;
 using Xunit;
 
@@ -151,23 +149,6 @@ namespace BackupAndRestoreDb.Tests
             Assert.True(File.Exists(InRoot(root, @"Data\Http\Interface\provisioning\TcxProvFiles\100.xml")));
         }
 
-        static string Zip(string root, string entry, string content)
-        {
-            string zip = Path.Combine(root, "t.zip");
-            using (ZipOutputStream z = new ZipOutputStream(File.Create(zip)))
-            {
-                z.PutNextEntry(new ZipEntry(entry));
-                byte[] bytes = Encoding.UTF8.GetBytes(content);
-                z.Write(bytes, 0, bytes.Length);
-            }
-            return zip;
-        }
-
-        static object Call(BkUpRController ctl, string method, string path)
-        {
-            return typeof(BkUpRController).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ctl, new object[] { path });
-        }
-
         [Theory]
         [InlineData("<version SpVersion=\"4\">9.0.15890.600</version>", 9, 9015890600L, false, false)]
         [InlineData("<version>10.0.20000.5</version>", 10, 100200005L, false, false)]
@@ -179,10 +160,10 @@ namespace BackupAndRestoreDb.Tests
             File.WriteAllText(db, "<PhoneSystem><header>" + version + "<Date>1</Date></header><Parameters/></PhoneSystem>");
             BkUpRController ctl = new BkUpRController(new Recorder());
 
-            Assert.Equal((ushort)major, Call(ctl, "GetVersion", db));
+            Assert.Equal((ushort)major, Install.Call(ctl, "GetVersion", db));
             Assert.Equal(full, typeof(BkUpRController).GetField("_longVers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ctl));
-            Assert.Equal(old, Call(ctl, "IsOldVersion", db));
-            Assert.Equal(invalid, Call(ctl, "IsInvalidBackup", db));
+            Assert.Equal(old, Install.Call(ctl, "IsOldVersion", db));
+            Assert.Equal(invalid, Install.Call(ctl, "IsInvalidBackup", db));
         }
 
         [Theory]
@@ -193,7 +174,7 @@ namespace BackupAndRestoreDb.Tests
         {
             string root = Install.Make();
 
-            new BkUpRController(new Recorder()).RestoreFiles(Zip(root, entry, "voice"));
+            new BkUpRController(new Recorder()).RestoreFiles(Install.Zip(Path.Combine(root, "t.zip"), entry, "voice"));
 
             Assert.Equal(written, File.Exists(InRoot(root, target)));
         }
@@ -206,7 +187,7 @@ namespace BackupAndRestoreDb.Tests
         {
             string root = Install.Make();
             Ext(PhoneSystem.Root.GetTenants()[0], "100");
-            string zip = entry == null ? Path.Combine(root, "missing.zip") : Zip(root, entry, "<PhoneSystem><header><Date>1</Date></header></PhoneSystem>");
+            string zip = entry == null ? Path.Combine(root, "missing.zip") : Install.Zip(Path.Combine(root, "t.zip"), entry, "<PhoneSystem><header><Date>1</Date></header></PhoneSystem>");
             Recorder front = new Recorder();
 
             System.Threading.Thread job = new BkUpRController(front).RestoreArchive(zip);

@@ -2,11 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
-using ICSharpCode.SharpZipLib.Zip;
 using TCX.Configuration;
 using Xunit;
 
@@ -20,22 +18,9 @@ namespace BackupAndRestoreDb.Tests
         /// <summary>A version-6 backup: the database XML, the phone system's ini and a prompt set.</summary>
         static string V6Zip(string root, string db)
         {
-            string zip = Path.Combine(root, "v6.zip");
-            using (ZipOutputStream s = new ZipOutputStream(File.Create(zip)))
-            {
-                Add(s, "Db.xml", db);
-                Add(s, "BRIVOLIAPhoneSystem.ini", "[DialCodes]\r\nPickup=*20\r\n");
-                Add(s, @"ivrprompts\frset\prompts.xml", "<set><info name=\"French\" language=\"FR\" system=\"0\" id=\"frset\" version=\"6.0\"/>" +
-                    "<prompts><prompt id=\"p1\" file=\"hello.wav\">Bonjour</prompt></prompts></set>");
-            }
-            return zip;
-        }
-
-        static void Add(ZipOutputStream s, string name, string text)
-        {
-            byte[] b = Encoding.UTF8.GetBytes(text);
-            s.PutNextEntry(new ZipEntry(name));
-            s.Write(b, 0, b.Length);
+            return Install.Zip(Path.Combine(root, "v6.zip"), "Db.xml", db, "BRIVOLIAPhoneSystem.ini", "[DialCodes]\r\nPickup=*20\r\n",
+                @"ivrprompts\frset\prompts.xml", "<set><info name=\"French\" language=\"FR\" system=\"0\" id=\"frset\" version=\"6.0\"/>" +
+                "<prompts><prompt id=\"p1\" file=\"hello.wav\">Bonjour</prompt></prompts></set>");
         }
 
         [Fact]
@@ -117,19 +102,6 @@ namespace BackupAndRestoreDb.Tests
                 null, new object[] { "", form, true, "" }, null);
         }
 
-        static object Call(object target, string method, params object[] args)
-        {
-            try
-            {
-                return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-            }
-            catch (TargetInvocationException e)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
-        }
-
         /// <summary>The program renamed, with `table` (padded) over its mappings.table.</summary>
         static Assembly ProgramWithTable(string table)
         {
@@ -173,7 +145,7 @@ namespace BackupAndRestoreDb.Tests
         {
             object converter = Converter(ProgramWithTable(table));
 
-            Exception e = Record.Exception(() => Call(converter, "LoadMappings"));
+            Exception e = Record.Exception(() => Install.Call(converter, "LoadMappings"));
 
             if (error == null)
                 Assert.Null(e);
@@ -185,7 +157,7 @@ namespace BackupAndRestoreDb.Tests
         {
             XmlDocument row = new XmlDocument();
             row.LoadXml("<row><field name=\"use24hours\">false</field></row>");
-            return Call(Converter(typeof(BkRInterface).Assembly), "MapCustomData", cls, property, value, row.DocumentElement);
+            return Install.Call(Converter(typeof(BkRInterface).Assembly), "MapCustomData", cls, property, value, row.DocumentElement);
         }
 
         [Theory]
