@@ -806,6 +806,7 @@ namespace BackupAndRestoreDb
 
         public void SetStatusMessage( string mess )
         {
+            AddFinishMessage( mess, Color.Empty, FontStyle.Regular, null );
         }
 
         public bool HasInterface

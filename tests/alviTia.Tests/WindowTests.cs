@@ -170,7 +170,7 @@ namespace BackupAndRestoreDb.Tests
         }
 
         [Fact]
-        public void RestoreButton_RestoresTheChosenBackup()
+        public void RestoreButton_RestoresTheChosenBackup_OrSaysThatItIsMissing()
         {
             string root = Install.Make();
             string mail = Configure(root);
@@ -180,6 +180,9 @@ namespace BackupAndRestoreDb.Tests
             File.Delete(mail);
             using (Window w = new Window { File = zip }.Start())
             {
+                w.Do(() => { w.Get<TextBox>("restoreTextBox").Text = zip + ".missing"; w.Click("restoreDbButton"); });
+                w.Await();
+                Assert.Equal("The source file doesn't exist. PLease select another one", w.Do(() => w.Get<RichTextBox>("statusTextBox").Text));
                 w.Do(() => w.Click("browseButton"));
                 w.Do(() => w.Click("restoreDbButton"));
                 w.Await();
