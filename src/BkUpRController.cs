@@ -2162,7 +2162,7 @@ namespace BackupAndRestoreDb
                             }
                             _templTempDirName = string.Format("OldTemplatesStore_{0}", DateTime.Now.ToString("yyyyMMddHHmmss"));
                             Directory.CreateDirectory(Path.Combine(templPath, _templTempDirName));
-                            _templTempDirName = Path.Combine(@"Data\Http\templates", _templTempDirName);
+                            _templTempDirName = Path.Combine(@"Data\Http\Templates", _templTempDirName);
                         }
                         catch (Exception Ex)
                         {
@@ -2754,7 +2754,7 @@ namespace BackupAndRestoreDb
             try
             {
                 Log.Info("Begin check phone templates");
-                string instPhTmplPath = Path.Combine(this._appDataPath, @"Data\Http\templates\phones");
+                string instPhTmplPath = Path.Combine(this._appDataPath, @"Data\Http\Templates\phones");
                 string obsltPhTmplPhath = null;
                 if (!string.IsNullOrEmpty(_templTempDirName))
                     obsltPhTmplPhath = Path.Combine(Path.Combine(_appDataPath, _templTempDirName), "phones");
@@ -2989,7 +2989,7 @@ namespace BackupAndRestoreDb
 
                 _form.AddMessToDbListView("Checking gateways outbound parameters");
                 _form.SetProgressVisible(true, true, "Checking gateways");
-                string instTemplPath = Path.Combine(_appDataPath, @"Data\Http\templates\gateway");
+                string instTemplPath = Path.Combine(_appDataPath, @"Data\Http\Templates\gateway");
                 string obsltTemplPath = null; //old template path
                 if (!string.IsNullOrEmpty(_templTempDirName))
                     obsltTemplPath = Path.Combine(Path.Combine(_appDataPath, _templTempDirName), "gateway");
@@ -3077,7 +3077,7 @@ namespace BackupAndRestoreDb
             try
             {
                 Log.Info("Begin check voip provider outbound parameters");
-                string instTemplPath = Path.Combine(_appDataPath, @"Data\Http\templates\provider");
+                string instTemplPath = Path.Combine(_appDataPath, @"Data\Http\Templates\provider");
                 string restTemplPath = null;
                 if (!string.IsNullOrEmpty(_templTempDirName))
                     restTemplPath = Path.Combine(Path.Combine(_appDataPath, _templTempDirName), "provider");

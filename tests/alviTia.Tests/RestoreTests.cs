@@ -199,6 +199,23 @@ namespace BackupAndRestoreDb.Tests
             Assert.False(Directory.Exists(InRoot(root, @"Data\Ivr\Voicemail")));
         }
 
+        [Fact]
+        public void PreVersion9Restore_BindsAPattonGatewayFromItsInstalledTemplate()
+        {
+            string root = Install.Make();
+            string template = InRoot(root, @"Data\Http\Templates\gateway\PattonSN4114.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(template));
+            File.WriteAllText(template, "<doc><data><device><field name='ParameterOut' parameter='FromUserPart'>$OutboundCallerId</field></device></data></doc>");
+            string zip = Install.Zip(Path.Combine(root, "v8.zip"), "1Db.xml", "<PhoneSystem><header><version>8.0.8000.100</version><Date>1</Date></header><Parameters/>"
+                + "<Gateways><Gateway><Name>Patton</Name><Type>SIP</Type><Host>patton.example.org</Host><TemplateFilename>PattonSN4114.xml</TemplateFilename></Gateway></Gateways>"
+                + "<Tenants><Tenant><Name>default</Name><DN/></Tenant></Tenants></PhoneSystem>");
+
+            Assert.Contains("Data has been successfully applied", Install.Hidden("hidden", "restore", zip));
+
+            GatewayParameterBinding bind = PhoneSystem.Root.GetGateways().Single().OutboundParams.Single();
+            Assert.Equal("FromUserPart $OutboundCallerId", bind.Param.Name + " " + bind.Value.Name);
+        }
+
         [Theory]
         [InlineData("UNAVAIL ALL ALL VOICEMAIL,BUSY ALL ALL EXT,UNAVAIL ALL INTERNAL CELL", "Available", "UNAVAIL:100 BUSY:101 NO_ANSWER:101", "Forward_To: CELL; ExternalNo: 555")]
         [InlineData("UNCOND ALL ALL EXT", "Away", "UNCOND:101 UNCOND:101", null)]
