@@ -492,8 +492,9 @@ namespace BackupAndRestoreDb
             }
 
             // Arguments are handled last because LoadArgs fills text boxes and may start an
-            // operation, which needs the list columns created above.
-            if (_args.Length > 0)
+            // operation, which needs the list columns created above. Without a controller they
+            // are ignored and the connection error stays shown.
+            if (_args.Length > 0 && _connError == null)
                 LoadArgs( _args );
         }
         #endregion
@@ -873,7 +874,7 @@ namespace BackupAndRestoreDb
             // Escape closes the form only when idle. The Exit button and ControlBox are already
             // disabled during a run.
             if ( e.KeyCode == Keys.Escape )
-                if ( !_controller.OperationInProgres() )
+                if ( _controller == null || !_controller.OperationInProgres() )
                     Close();
         }
 

@@ -62,9 +62,10 @@ namespace BackupAndRestoreDb
             try
             {
                 // The section comes back as "key=value" entries each ending in a NUL, with a
-                // double NUL at the end; anything past the 2000-byte buffer is truncated, and the
-                // return value is ignored.
-                GetPrivateProfileSection(sectionName, buffer, buffer.Length, srcFilePath);
+                // double NUL at the end; a section cut to fit the buffer (length - 2 returned) is
+                // read again into one twice as big.
+                while (GetPrivateProfileSection(sectionName, buffer, buffer.Length, srcFilePath) == buffer.Length - 2)
+                    buffer = new byte[buffer.Length * 2];
                 if (copySect)
                 {
                     // Writing a section replaces all of its existing contents in the destination,

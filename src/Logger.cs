@@ -37,7 +37,7 @@ namespace BackupAndRestoreDb
             {
                 DateTime dateFile = DateTime.Now;
                 // Entries are buffered until Close flushes them.
-                sw.WriteLine(dateFile.ToString("yyyy:MM:dd hh:mm:ss") + "|" + message);
+                sw.WriteLine(dateFile.ToString("yyyy:MM:dd HH:mm:ss") + "|" + message);
             }
             catch (System.Exception ex) { }
         }
@@ -71,7 +71,7 @@ namespace BackupAndRestoreDb
 
                 StreamWriter _SW = File.AppendText(filePath);
                 DateTime dateFile = DateTime.Now;
-                _SW.WriteLine(dateFile.ToString("yyyy:MM:dd hh:mm:ss") + "|" + mess);
+                _SW.WriteLine(dateFile.ToString("yyyy:MM:dd HH:mm:ss") + "|" + mess);
                 _SW.Flush();
                 _SW.Close();
             }

@@ -253,7 +253,7 @@ namespace BackupAndRestoreDb
                             procName = p.ProcessName;
                             // The comparison ignores case. Processes named idle are left out of
                             // the listing.
-                            if (procName.ToLower().Equals("idle"))
+                            if (procName.ToLowerInvariant().Equals("idle"))
                                 continue;
                             wr.WriteLine("  {0,-34}{1, -37}{2, -6}{3, -11}{4, -14}{5, -19}{6, -12}{7, -24}{8, -14}{9}",
                             p.ProcessName,
@@ -308,7 +308,9 @@ namespace BackupAndRestoreDb
             p.StartInfo.CreateNoWindow = true;
             p.Start();
             // Blocks until the child process closes its output.
-            return p.StandardOutput.ReadToEnd();
+            string output = p.StandardOutput.ReadToEnd();
+            p.Dispose();
+            return output;
         }
     }
     /// <summary>

@@ -1107,7 +1107,7 @@ This is a list of rules that could not be converted.";
                     throw ex;
 
                 ext.Refresh();
-                CreateOrUpdateProp(ext, propName, descr, val, true);
+                success = CreateOrUpdateProp(ext, propName, descr, val, true);
             }
 
             return success;
@@ -1438,7 +1438,7 @@ This is a list of rules that could not be converted.";
         /// extension that has personal entries and whose first phone device uses a Polycom
         /// template. The file holds the shared list plus the personal entries.
         /// </summary>
-        private static void SavePersPhoneBook(String provisioningPath, List<PhoneBookObj> phoneBookList, Encoding enc, Tenant tenant)
+        private static void SavePersPhoneBook(String provisioningPath, List<PhoneBookObj> sharedPhoneBookList, Encoding enc, Tenant tenant)
         {
             Extension[] extensions = tenant.GetExtensions();
             PhoneBookEntry[] personalPhoneBook;
@@ -1455,6 +1455,8 @@ This is a list of rules that could not be converted.";
 
                     if (personalPhoneBook.Length > 0 || File.Exists(persEntiresPath))
                     {
+                        // Each extension's file starts from its own copy of the shared list.
+                        List<PhoneBookObj> phoneBookList = new List<PhoneBookObj>(sharedPhoneBookList);
                         Parameter persOnlyParam = PhoneSystem.Root.GetParameterByName("PERS_PHBK_ONLY");
 
                         // When PERS_PHBK_ONLY is "1", the shared entries are dropped, so the file

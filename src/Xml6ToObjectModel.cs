@@ -1289,13 +1289,13 @@ namespace BackupAndRestoreDb
 										t = TCX.Configuration.GatewayType.ISDN;
 										break;
 									case 2:
-										t = TCX.Configuration.GatewayType.PCM30;
+										t = TCX.Configuration.GatewayType.ISDNBRI;
 										break;
 									case 23:
 										t = TCX.Configuration.GatewayType.PCM32;
 										break;
 									case 30:
-										t = TCX.Configuration.GatewayType.ISDNBRI;
+										t = TCX.Configuration.GatewayType.PCM30;
 										break;
 								}
 

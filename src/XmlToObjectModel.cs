@@ -1284,7 +1284,7 @@ namespace BackupAndRestoreDb
                             {
                                 // Profile names are scoped to one extension, so the map and the
                                 // pending references are cleared before each non-line DN.
-                                if (_profNameToObj != null)
+                                if (_profNameToObj != null || _unsavedProfProps != null)
                                 {
                                     _profNameToObj = null;
                                     if (_unsavedProfProps != null)
@@ -1618,8 +1618,10 @@ namespace BackupAndRestoreDb
                     {
                         if (cNode.Attributes.Count >= 1)
                         {
-                            // A codec with no match for the RFC name is added as null.
-                            cList.Add(FindCodecByRfcName(cNode.Attributes["RFCName"].Value, cArr));
+                            // A codec with no match for the RFC name is left out.
+                            Codec codec = FindCodecByRfcName(cNode.Attributes["RFCName"].Value, cArr);
+                            if (codec != null)
+                                cList.Add(codec);
                         }
                     }
                     gateway.Codecs = cList.ToArray();

@@ -112,7 +112,7 @@ namespace BackupAndRestoreDb.Tests
         [Fact]
         public void CopySection_WithCopySect_ReplacesTheDestinationSection()
         {
-            string src = Ini("src.ini", "[Sec]", "A=1", "B=x=y");
+            string src = Ini("src.ini", "[Sec]", "A=1", "Pad=" + new string('p', 2000), "B=x=y");  // B lies past a 2000-byte read
             string dest = Ini("dest.ini", "[Sec]", "A=old", "OnlyDest=3", "[Other]", "O=o");
 
             Assert.True(Inifiles.CopySection(src, dest, "Sec", true));

@@ -59,7 +59,9 @@ namespace BackupAndRestoreDb.Tests
             Fill(t.CreatePhoneBookEntry(), b => { b.FirstName = "Bob"; b.LastName = "Stone"; b.PhoneNumber = "5550199"; b.Save(); });
 
             Extension e100 = Ext(t, "100"), e101 = Ext(t, "101"), e102 = Ext(t, "102");
-            e100.PhoneDevices = new[] { Fill(e100.CreatePhoneDevice(), d => { d.MAC = "0011223344aa"; d.Interface = Utilities.FirstAvIp; d.TemplateFilename = "generic.ph.xml"; }) };
+            e100.PhoneDevices = new[] { Fill(e100.CreatePhoneDevice(), d => { d.MAC = "0011223344aa"; d.Interface = Utilities.FirstAvIp; d.TemplateFilename = "polycom.ph.xml"; }) };
+            e101.PhoneDevices = new[] { Fill(e101.CreatePhoneDevice(), d => { d.MAC = "0011223344bb"; d.Interface = Utilities.FirstAvIp; d.TemplateFilename = "polycom.ph.xml"; }) };
+            Fill(e101.CreatePhoneBookEntry(), b => { b.FirstName = "Dad"; b.PhoneNumber = "5550112"; b.Save(); });
             e100.SetProperty("MYPROP", "1", PropertyType.String, "mine");
             Fill(e100.CreatePhoneBookEntry(), b => { b.FirstName = "Mum"; b.PhoneNumber = "5550111"; b.Save(); });
             TCX.Configuration.Queue queue = Fill(t.CreateQueue(), q => { q.Number = "800"; q.Name = "Sales"; q.OnHoldFile = "hold.wav"; q.Members = new DN[] { e100, e101 };
@@ -147,6 +149,9 @@ namespace BackupAndRestoreDb.Tests
             Assert.Equal(Objects(first), Objects(second));
             Assert.All(Files, f => Assert.Equal(f, File.ReadAllText(InRoot(root, f))));
             Assert.True(File.Exists(InRoot(root, @"Data\Http\Interface\provisioning\TcxProvFiles\100.xml")));
+            string aa = File.ReadAllText(InRoot(root, @"Data\Http\Interface\provisioning\0011223344aa-directory.xml"));
+            string bb = File.ReadAllText(InRoot(root, @"Data\Http\Interface\provisioning\0011223344bb-directory.xml"));
+            Assert.True(aa.Contains("Mum") && !aa.Contains("Dad") && bb.Contains("Dad") && !bb.Contains("Mum"), aa + bb);   // personal entries stay with their phone
         }
 
         [Theory]

@@ -75,6 +75,17 @@ namespace BackupAndRestoreDb.Tests
             ExtensionRule forward = PhoneSystem.Root.GetTenants()[0].GetExtensions().Single(x => x.Number == "100").ForwardingRules.Single();
             Assert.Equal(RuleConditionType.WhenBusy, forward.Conditions.Condition.Type);
             Assert.Equal("101", forward.Forward.Internal.Number);
+            Assert.Equal("*777", PhoneSystem.Root.GetParameterByName("ECHOTEST").Value);
+            Assert.Contains(PhoneSystem.Root.GetTenants()[0].GetParkExtensions(), p => p.Number == "SP9");
+        }
+
+        [Fact]
+        public void HiddenRestore_TypesAGenericGatewayByItsLinesChannels()
+        {
+            string root = Install.Make();
+            Install.Hidden("hidden", "restore", V6Zip(root, Fixture.Replace("<field name=\"type\">3</field>", "<field name=\"type\">0</field>")));   // 2 channels
+
+            Assert.Equal(GatewayType.ISDNBRI, PhoneSystem.Root.GetGateways().Single().Type);
         }
 
         [Fact]

@@ -132,8 +132,12 @@ namespace BackupAndRestoreDb.Tests
             }
             string root = Install.Make();
             File.WriteAllText(Path.Combine(root, "Data", "Logs"), "");   // the log folder cannot be made, so neither can the controller
-            using (Window w = new Window().Start())
+            using (Window w = new Window("backup", Path.Combine(root, "b.zip")).Start())   // the arguments are ignored
+            {
                 Assert.Equal("Please setup db connnection in BackupAndRestoreDb.exe.file and restart the application False False", w.Do(() => w.Form.Text + " " + w.Get<Button>("borwseBackButton").Enabled + " " + w.Get<CheckBox>("voiceMailcheckBox").Enabled));
+                w.Do(() => w.Call("BackUpRestoreForm_KeyDown", w.Form, new KeyEventArgs(Keys.Escape)));
+                Assert.True(w.Closed(), "Escape did not close the window");
+            }
         }
 
         [Fact]
