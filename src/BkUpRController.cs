@@ -1264,15 +1264,15 @@ namespace BackupAndRestoreDb
             // A missing folder adds nothing and is not counted as a failure.
             if (Directory.Exists(dirPath))
             {
-                DirectoryInfo httpPrDir = new DirectoryInfo(dirPath);
+                DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
                 // The total is worked out before copying, so the progress bar can show a
                 // percentage. Folders of 200000 bytes or less show no progress bar.
-                long totalSize = DirSize(httpPrDir);
+                long totalSize = DirSize(dirInfo);
                 if (totalSize > 200000)//if the directory is less than 200K we don't need to show supplimentary info
                     _form.SetFileProgressVisible(true, false, "backup " + zipDirectory);
 
                 long curSize = 0;
-                WalkDirectoryTree(zipDirectory, httpPrDir, ref curSize, ref totalSize, exceptDirs);
+                WalkDirectoryTree(zipDirectory, dirInfo, ref curSize, ref totalSize, exceptDirs);
                 _form.SetFileProgressVisible(false, false, " ");
             }
             Log.Info("End add directory to zip");
@@ -1862,14 +1862,14 @@ namespace BackupAndRestoreDb
 
         private string SaveParameter(TCX.Configuration.PhoneSystem ps, string sectName, string keyName, string prmName, string iniPath)
         {
-            string key = string.Empty;
+            string keyValue = string.Empty;
             try
             {
                 Log.Info("Begin save parameter");
                 // A missing key leaves the parameter as it is. The value read, which may be empty,
                 // is returned so the caller can test it.
-                key = Inifiles.GetKeyValue(sectName, keyName, iniPath);
-                if (key != string.Empty)
+                keyValue = Inifiles.GetKeyValue(sectName, keyName, iniPath);
+                if (keyValue != string.Empty)
                 {
                     TCX.Configuration.Parameter p = ps.GetParameterByName(prmName);
                     if (p == null)//The parameter does not exist
@@ -1877,7 +1877,7 @@ namespace BackupAndRestoreDb
                         p = ps.CreateParameter();
                     }
                     p.Name = prmName;
-                    p.Value = key;
+                    p.Value = keyValue;
                     p.Save();
                 }
             }
@@ -1892,7 +1892,7 @@ namespace BackupAndRestoreDb
             {
                 Log.Info("End save parameter");
             }
-            return key;
+            return keyValue;
         }
 
         private void SaveParkExt(TCX.Configuration.Tenant tenant, string value)
@@ -2850,20 +2850,20 @@ namespace BackupAndRestoreDb
                         }
                         else if (!string.IsNullOrEmpty(obsltPhTmplPhath))
                         {
-                            string pathForChr = null;
-                            string pathForOldChr = null;
+                            string instTmplFilePath = null;
+                            string obsltTmplFilePath = null;
                             //Unrecognized phone model. Copy that one from the restored directory if it does not exists
-                            if (!File.Exists(pathForChr = Path.Combine(instPhTmplPath, extn.PhoneDevices[0].TemplateFilename)))
+                            if (!File.Exists(instTmplFilePath = Path.Combine(instPhTmplPath, extn.PhoneDevices[0].TemplateFilename)))
                             {
-                                if (File.Exists(pathForOldChr = Path.Combine(obsltPhTmplPhath, extn.PhoneDevices[0].TemplateFilename)))
+                                if (File.Exists(obsltTmplFilePath = Path.Combine(obsltPhTmplPhath, extn.PhoneDevices[0].TemplateFilename)))
                                 {
                                     try
                                     {
-                                        File.Copy(pathForOldChr, pathForChr, true);
+                                        File.Copy(obsltTmplFilePath, instTmplFilePath, true);
                                     }
                                     catch (Exception Ex)
                                     {
-                                        Log.Error(string.Format("An error occurred while copying the following phone template file {0}", pathForChr));
+                                        Log.Error(string.Format("An error occurred while copying the following phone template file {0}", instTmplFilePath));
                                         Log.Exception(Ex);
                                     }
                                 }

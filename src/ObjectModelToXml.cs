@@ -792,15 +792,15 @@ namespace BackupAndRestoreDb
             Log.Info("Begin write group object");
 
             //  Write this Groups DN values
-            DN[] dn = g.Members;
+            DN[] members = g.Members;
             // Members are written by number only, as references, not as full DN objects.
-            if (dn.Length > 0)
+            if (members.Length > 0)
             {
                 xmlWriter.WriteStartElement("Members");
-                foreach (DN dns in dn)
+                foreach (DN member in members)
                 {
                     xmlWriter.WriteStartElement("Member");
-                    xmlWriter.WriteAttributeString("DN", dns.Number);
+                    xmlWriter.WriteAttributeString("DN", member.Number);
                     xmlWriter.WriteEndElement();
                 }
                 xmlWriter.WriteEndElement();
@@ -818,7 +818,7 @@ namespace BackupAndRestoreDb
             Log.Info("Begin write extension object");
 
             // Set status
-            _form.AddMessToDbListView("Backup Extension: " + (e as DN).Number);
+            _form.AddMessToDbListView("Backup Extension: " + e.Number);
 
             // Profiles are written in full here, while the three references below store only
             // profile names.
@@ -952,7 +952,7 @@ namespace BackupAndRestoreDb
             Log.Info("Begin write external line object");
 
             // Set status
-            _form.AddMessToDbListView("Backup External Line: " + (l as DN).Number);
+            _form.AddMessToDbListView("Backup External Line: " + l.Number);
 
             // The gateway and outbound rules are stored by name, as references resolved on
             // restore.
@@ -1055,7 +1055,7 @@ namespace BackupAndRestoreDb
             Log.Info("Begin write ivr object");
 
             // Set status
-            _form.AddMessToDbListView("Backup IVR: " + (ivr as DN).Number);
+            _form.AddMessToDbListView("Backup IVR: " + ivr.Number);
 
             WriteObjectArray("Forwards", ivr.Forwards);
 

@@ -348,47 +348,47 @@ namespace BackupAndRestoreDb
                 }
 
                 //Available
-                List<ExtensionRule> aVavRuleList = new List<ExtensionRule>();
+                List<ExtensionRule> availRuleList = new List<ExtensionRule>();
                 // The Available profile is built in three parts: UNAVAIL first, then BUSY, then
                 // NO_ANSWER. availCount marks where the UNAVAIL part ends, so the later steps can
                 // tell whether BUSY added anything.
-                CheckAndCreateAvRules(avRuleList, aVavRuleList, RuleConditionType.UNAVAIL, overrideRuleList, notRuleList, ext, ps);
+                CheckAndCreateAvRules(avRuleList, availRuleList, RuleConditionType.UNAVAIL, overrideRuleList, notRuleList, ext, ps);
                 // If no usable UNAVAIL rule exists, the profile still gets a voicemail fallback,
                 // so Available is never left without an unavailable rule.
-                if (aVavRuleList.Count == 0)
+                if (availRuleList.Count == 0)
                 {
                     ExtensionRule r = CreateForwardRule(ext, RuleConditionType.UNAVAIL,
                                                 RuleHoursType.ALL, RuleCallTypeType.ALL, ext, DestinationType.VOICEMAIL, ps);
-                    aVavRuleList.Add(r);
+                    availRuleList.Add(r);
                     overrideRuleList.Add(r);
                 }
 
-                int availCount = aVavRuleList.Count;
-                CheckAndCreateAvRules(busyRuleList, aVavRuleList, RuleConditionType.BUSY, overrideRuleList, notRuleList, ext, ps);
+                int availCount = availRuleList.Count;
+                CheckAndCreateAvRules(busyRuleList, availRuleList, RuleConditionType.BUSY, overrideRuleList, notRuleList, ext, ps);
 
                 // BUSY added nothing. NO_ANSWER rules then stand in for busy handling: each one
                 // added is copied as a BUSY rule. If there are none, default voicemail rules are
                 // added for both conditions.
-                if (aVavRuleList.Count == availCount)
+                if (availRuleList.Count == availCount)
                 {
                     if (naRuleList == null)
                     {
                         ExtensionRule r = CreateForwardRule(ext, RuleConditionType.BUSY,
                                                 RuleHoursType.ALL, RuleCallTypeType.ALL, ext, DestinationType.VOICEMAIL, ps);
-                        aVavRuleList.Add(r);
+                        availRuleList.Add(r);
                         overrideRuleList.Add(r);
 
                         r = CreateForwardRule(ext, RuleConditionType.NO_ANSWER,
                                                 RuleHoursType.ALL, RuleCallTypeType.ALL, ext, DestinationType.VOICEMAIL, ps);
-                        aVavRuleList.Add(r);
+                        availRuleList.Add(r);
                         overrideRuleList.Add(r);
                     }
                     else
                     {
-                        CheckAndCreateAvRules(naRuleList, aVavRuleList, RuleConditionType.NO_ANSWER, overrideRuleList, notRuleList, ext, ps);
+                        CheckAndCreateAvRules(naRuleList, availRuleList, RuleConditionType.NO_ANSWER, overrideRuleList, notRuleList, ext, ps);
 
                         //81303 based on a bug forum post
-                        int naCount = aVavRuleList.Count;
+                        int naCount = availRuleList.Count;
                         // Example: availCount 1 and two NO_ANSWER rules added (external and
                         // internal) gives naCount 3. Indexes 1 and 2 are copied as BUSY, which
                         // leaves 5 rules.
@@ -396,8 +396,8 @@ namespace BackupAndRestoreDb
                         {
                             for (int i = availCount; i < naCount; i++)
                             {
-                                ExtensionRule r = CopyExtRule(ext, aVavRuleList[i], ps, RuleConditionType.BUSY);
-                                aVavRuleList.Add(r);
+                                ExtensionRule r = CopyExtRule(ext, availRuleList[i], ps, RuleConditionType.BUSY);
+                                availRuleList.Add(r);
                                 overrideRuleList.Add(r);
                             }
                         }
@@ -405,12 +405,12 @@ namespace BackupAndRestoreDb
                         {
                             ExtensionRule r = CreateForwardRule(ext, RuleConditionType.BUSY,
                                         RuleHoursType.ALL, RuleCallTypeType.ALL, ext, DestinationType.VOICEMAIL, ps);
-                            aVavRuleList.Add(r);
+                            availRuleList.Add(r);
                             overrideRuleList.Add(r);
 
                             r = CreateForwardRule(ext, RuleConditionType.NO_ANSWER,
                                     RuleHoursType.ALL, RuleCallTypeType.ALL, ext, DestinationType.VOICEMAIL, ps);
-                            aVavRuleList.Add(r);
+                            availRuleList.Add(r);
                             overrideRuleList.Add(r);
                         }
                     }
@@ -420,27 +420,27 @@ namespace BackupAndRestoreDb
                     // BUSY added rules. Each is mirrored as NO_ANSWER with the same hours, call
                     // type and target. The loop bound is taken before adding, so the copies
                     // themselves are not copied again.
-                    int busyCount = aVavRuleList.Count;
+                    int busyCount = availRuleList.Count;
                     for (int i = availCount; i < busyCount; i++)
                     {
-                        ExtensionRule r = CopyExtRule(ext, aVavRuleList[i], ps, RuleConditionType.NO_ANSWER);
-                        aVavRuleList.Add(r);
+                        ExtensionRule r = CopyExtRule(ext, availRuleList[i], ps, RuleConditionType.NO_ANSWER);
+                        availRuleList.Add(r);
                         overrideRuleList.Add(r);
                     }
                 }
 
                 //Save av Profile
-                availProf.ForwardingRules = aVavRuleList.ToArray();
+                availProf.ForwardingRules = availRuleList.ToArray();
                 availProf.Save();
 
-                availProfDefFile.ForwardingRules = aVavRuleList.ToArray();
+                availProfDefFile.ForwardingRules = availRuleList.ToArray();
                 availProfDefFile.Save();
 
                 //custom1
                 SaveCutom1Prof(custom1, ext, ps);
 
                 //Out of office and away
-                List<ExtensionRule> aVmufRulesList = SetOutOffRules(dndRuleList, overrideRuleList, ext, ps);
+                List<ExtensionRule> oofRuleList = SetOutOffRules(dndRuleList, overrideRuleList, ext, ps);
 
                 List<ExtensionRule> awayRuleList = SetAwayRules(dndRuleList, overrideRuleList, ext, ps);
                 // Away must always have at least one rule, so an unconditional voicemail rule is
@@ -465,8 +465,8 @@ namespace BackupAndRestoreDb
 
                 // Out of office only gets its own rules when weekday DND rules converted.
                 // Otherwise it reuses the Away rules.
-                if (aVmufRulesList != null && aVmufRulesList.Count > 0)
-                    oof.ForwardingRules = aVmufRulesList.ToArray();
+                if (oofRuleList != null && oofRuleList.Count > 0)
+                    oof.ForwardingRules = oofRuleList.ToArray();
                 else
                     oof.ForwardingRules = awayProf.ForwardingRules;
 
@@ -483,7 +483,7 @@ namespace BackupAndRestoreDb
 
                 // "3" records that Out of office has rules of its own; "1" records that it reuses
                 // Away.
-                CreateOrUpdateProp(ext, "OFFICEHOURSPROPERTIES", "Represents the options for office hours on the current extension", aVmufRulesList != null && aVmufRulesList.Count > 0 ? "3" : "1");
+                CreateOrUpdateProp(ext, "OFFICEHOURSPROPERTIES", "Represents the options for office hours on the current extension", oofRuleList != null && oofRuleList.Count > 0 ? "3" : "1");
 
                 // "0" when busy detection is voicemail only, "1" for any other setting.
                 CreateOrUpdateProp(
@@ -596,7 +596,7 @@ namespace BackupAndRestoreDb
                                                         FileMode.Append, FileAccess.Write));
             try
             {
-                bool extInNp = false;
+                bool extHeaderWritten = false;
 
                 int i = 1;
                 foreach (ExtensionRule r in notSuppRules)
@@ -605,7 +605,7 @@ namespace BackupAndRestoreDb
                     // listed.
                     if (r.Conditions.Condition.Type != RuleConditionType.NO_ANSWER)
                     {
-                        if (!extInNp)
+                        if (!extHeaderWritten)
                         {
                             if (writer.BaseStream.Length == 0)
                             {
@@ -614,7 +614,7 @@ namespace BackupAndRestoreDb
                             }
 
                             writer.WriteLine(string.Format("The following rules could not be converted for extension: {0}", ext.Number));
-                            extInNp = true;
+                            extHeaderWritten = true;
                         }
                         writer.WriteLine(string.Format("Rule {0}: Hours_Type:{1}; Condition: {2}; Call_Type: {3}; Forward_To: {4}; ExternalNo: {5}; InternalNo: {6}",
                             i++, r.Conditions.Hours.Type, r.Conditions.Condition.Type, r.Conditions.CallType.Type, r.Forward.To,
@@ -623,7 +623,7 @@ namespace BackupAndRestoreDb
                 }
                 // A blank line separates this extension's block from the next, and only when
                 // something was written.
-                if(extInNp)
+                if(extHeaderWritten)
                     writer.WriteLine();
             }
             catch (Exception ex)
@@ -662,8 +662,8 @@ This is a list of rules that could not be converted.";
             if (ruleListTocheck != null)
             {
                 ExtensionRule tRule;
-                bool hasInternalROrex = false;
-                bool hasInternalROrIn = false;
+                bool hasExtRule = false;
+                bool hasIntRule = false;
                 bool hasCombCTypeInAwR = false;
                 for (int i = 0; i < ruleListTocheck.Count; i++)
                 {
@@ -678,14 +678,14 @@ This is a list of rules that could not be converted.";
                         // A rule is taken only if its call type is not yet covered and the two
                         // types together are not both covered. At most one EXTERNAL and one
                         // INTERNAL rule are kept.
-                        if ((!hasInternalROrex || tRule.Conditions.CallType.Type != RuleCallTypeType.EXTERNAL) &&
-                            (!hasInternalROrIn || tRule.Conditions.CallType.Type != RuleCallTypeType.INTERNAL) &&
-                            (!hasInternalROrex || !hasInternalROrIn))
+                        if ((!hasExtRule || tRule.Conditions.CallType.Type != RuleCallTypeType.EXTERNAL) &&
+                            (!hasIntRule || tRule.Conditions.CallType.Type != RuleCallTypeType.INTERNAL) &&
+                            (!hasExtRule || !hasIntRule))
                         {
                             if (tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL)
-                                hasInternalROrex = true;
+                                hasExtRule = true;
                             if (tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL)
-                                hasInternalROrIn = true;
+                                hasIntRule = true;
 
                             // An ALL call-type rule is narrowed to whichever half is still
                             // missing. If both halves are missing, it becomes INTERNAL and a copy
@@ -693,21 +693,21 @@ This is a list of rules that could not be converted.";
                             // halves end up covered.
                             if (tRule.Conditions.CallType.Type == RuleCallTypeType.ALL)
                             {
-                                if (hasInternalROrex)
+                                if (hasExtRule)
                                 {
                                     tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.INTERNAL);
                                     hasCombCTypeInAwR = true;
-                                    hasInternalROrIn = true;
+                                    hasIntRule = true;
                                 }
-                                else if (hasInternalROrIn)
+                                else if (hasIntRule)
                                 {
                                     tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.EXTERNAL);
                                     hasCombCTypeInAwR = true;
-                                    hasInternalROrex = true;
+                                    hasExtRule = true;
                                 }
                                 else
                                 {
-                                    hasInternalROrex = hasInternalROrIn = true;
+                                    hasExtRule = hasIntRule = true;
                                     tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.INTERNAL);
                                     ExtensionRule extR = CreateForwardRule(ext, RuleConditionType.UNCOND, RuleHoursType.ALL, RuleCallTypeType.EXTERNAL,
                                                                             ext, DestinationType.VOICEMAIL, ps);
@@ -724,7 +724,7 @@ This is a list of rules that could not be converted.";
 
                                     newRulesList.Add(extR);
                                     overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
-                                    hasInternalROrex = hasInternalROrIn = true;
+                                    hasExtRule = hasIntRule = true;
                                 }
                             }
 
@@ -744,14 +744,14 @@ This is a list of rules that could not be converted.";
 
                 // When only one half was found, the other half gets a voicemail rule, so the
                 // profile always covers internal and external calls.
-                if (hasInternalROrIn && !hasInternalROrex)
+                if (hasIntRule && !hasExtRule)
                 {
                     newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND,
                                                 RuleHoursType.ALL, RuleCallTypeType.EXTERNAL,
                                                 ext, DestinationType.VOICEMAIL, ps));
                     overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
                 }
-                else if (hasInternalROrex && !hasInternalROrIn)
+                else if (hasExtRule && !hasIntRule)
                 {
                     newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND,
                                                 RuleHoursType.ALL, RuleCallTypeType.INTERNAL,
@@ -776,14 +776,14 @@ This is a list of rules that could not be converted.";
 
             ExtensionRule tRule;
 
-            bool hasInternalFwROrExCType = false;
-            bool hasInternalFwROrInCType = false;
+            bool hasExtCallType = false;
+            bool hasIntCallType = false;
             bool hasCombCTypeInAwR = false;
-            // awayROfficeHr and awayRWeekdays record that an external or an internal rule,
+            // awayHasExt and awayHasInt record that an external or an internal rule,
             // respectively, has been placed. The ALL-hours rules set them here, and the WEEKDAYS
             // voicemail rules in the second branch set them too.
-            bool awayROfficeHr = false;
-            bool awayRWeekdays = false;
+            bool awayHasExt = false;
+            bool awayHasInt = false;
 
             // Indexes into newRulesList of the external and internal rules from the first branch,
             // or -1. They are used at the end to widen those rules' hours.
@@ -801,9 +801,9 @@ This is a list of rules that could not be converted.";
                 // and an ALL call type is split the same way as in SetOutOffRules.
                 if (tRule.Conditions.Hours.Type == RuleHoursType.OUTOFHOURS || tRule.Conditions.Hours.Type == RuleHoursType.ALL)
                 {
-                    if ((hasInternalFwROrExCType && tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL) ||
-                        (hasInternalFwROrInCType && tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL) ||
-                        (hasInternalFwROrExCType && hasInternalFwROrInCType))
+                    if ((hasExtCallType && tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL) ||
+                        (hasIntCallType && tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL) ||
+                        (hasExtCallType && hasIntCallType))
                     {
                         continue;
                     }
@@ -811,27 +811,27 @@ This is a list of rules that could not be converted.";
                     {
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL)
                         {
-                            hasInternalFwROrExCType = true;
+                            hasExtCallType = true;
                             officeHrsExternalIdx = newRulesList.Count;
                         }
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL)
                         {
-                            hasInternalFwROrInCType = true;
+                            hasIntCallType = true;
                             officeHrsInternalIdx = newRulesList.Count;
                         }
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.ALL)
                         {
-                            if (hasInternalFwROrExCType)
+                            if (hasExtCallType)
                             {
                                 tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.INTERNAL);
                                 hasCombCTypeInAwR = true;
-                                hasInternalFwROrInCType = true;
+                                hasIntCallType = true;
                             }
-                            else if (hasInternalFwROrInCType)
+                            else if (hasIntCallType)
                             {
                                 tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.EXTERNAL);
                                 hasCombCTypeInAwR = true;
-                                hasInternalFwROrExCType = true;
+                                hasExtCallType = true;
                             }
                             else
                             {
@@ -853,7 +853,7 @@ This is a list of rules that could not be converted.";
                                 newRulesList.Add(extR);
                                 overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
 
-                                hasInternalFwROrExCType = hasInternalFwROrInCType = true;
+                                hasExtCallType = hasIntCallType = true;
                                 hasCombCTypeInAwR = true;
                                 officeHrsExternalIdx = newRulesList.Count - 1;
                                 officeHrsInternalIdx = newRulesList.Count;
@@ -862,16 +862,16 @@ This is a list of rules that could not be converted.";
 
                         if ((tRule.Conditions.Hours.Type == RuleHoursType.ALL && tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL))
                         {
-                            awayROfficeHr = true;
+                            awayHasExt = true;
                         }
                         else if ((tRule.Conditions.Hours.Type == RuleHoursType.ALL && tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL))
                         {
-                            awayRWeekdays = true;
+                            awayHasInt = true;
                         }
                         else if ((tRule.Conditions.Hours.Type == RuleHoursType.ALL && tRule.Conditions.CallType.Type == RuleCallTypeType.ALL))
                         {
-                            awayROfficeHr = true;
-                            awayRWeekdays = true;
+                            awayHasExt = true;
+                            awayHasInt = true;
                         }
 
                         newRulesList.Add(tRule);
@@ -887,32 +887,32 @@ This is a list of rules that could not be converted.";
                 else if (tRule.Conditions.Hours.Type == RuleHoursType.WEEKDAYS && tRule.Forward.To == DestinationType.VOICEMAIL &&
                         tRule.Forward.Internal == ext)
                 {
-                    if ((awayROfficeHr && tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL) ||
-                        (awayRWeekdays && tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL) ||
-                        (awayROfficeHr && awayRWeekdays))
+                    if ((awayHasExt && tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL) ||
+                        (awayHasInt && tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL) ||
+                        (awayHasExt && awayHasInt))
                     {
                         continue;
                     }
                     else
                     {
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.EXTERNAL)
-                            awayROfficeHr = true;
+                            awayHasExt = true;
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.INTERNAL)
-                            awayRWeekdays = true;
+                            awayHasInt = true;
 
                         if (tRule.Conditions.CallType.Type == RuleCallTypeType.ALL)
                         {
-                            if (awayROfficeHr)
+                            if (awayHasExt)
                             {
                                 tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.INTERNAL);
                                 hasCombCTypeInAwR = true;
-                                awayRWeekdays = true;
+                                awayHasInt = true;
                             }
-                            else if (awayRWeekdays)
+                            else if (awayHasInt)
                             {
                                 tRule.Conditions.CallType = ps.GetRuleCallTypeByType(RuleCallTypeType.EXTERNAL);
                                 hasCombCTypeInAwR = true;
-                                awayROfficeHr = true;
+                                awayHasExt = true;
                             }
                             else
                             {
@@ -924,7 +924,7 @@ This is a list of rules that could not be converted.";
                                                                             RuleCallTypeType.INTERNAL, ext, DestinationType.VOICEMAIL, ps));
                                 overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
 
-                                awayRWeekdays = awayROfficeHr = true;
+                                awayHasInt = awayHasExt = true;
                                 hasCombCTypeInAwR = true;
                             }
                         }
@@ -945,17 +945,17 @@ This is a list of rules that could not be converted.";
 
             // When only one call type came from the first branch, the other gets a voicemail rule.
             // It uses OUTOFHOURS if a weekday rule already covers that type, and ALL otherwise.
-            if (hasInternalFwROrInCType && !hasInternalFwROrExCType)
+            if (hasIntCallType && !hasExtCallType)
             {
                 officeHrsExternalIdx = newRulesList.Count;
-                newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND, awayROfficeHr ? RuleHoursType.OUTOFHOURS : RuleHoursType.ALL,
+                newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND, awayHasExt ? RuleHoursType.OUTOFHOURS : RuleHoursType.ALL,
                                                                 RuleCallTypeType.EXTERNAL, ext, DestinationType.VOICEMAIL, ps));
                 overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
             }
-            else if (!hasInternalFwROrInCType && hasInternalFwROrExCType)
+            else if (!hasIntCallType && hasExtCallType)
             {
                 officeHrsInternalIdx = newRulesList.Count;
-                newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND, awayRWeekdays ? RuleHoursType.OUTOFHOURS : RuleHoursType.ALL,
+                newRulesList.Add(CreateForwardRule(ext, RuleConditionType.UNCOND, awayHasInt ? RuleHoursType.OUTOFHOURS : RuleHoursType.ALL,
                                                                 RuleCallTypeType.INTERNAL, ext, DestinationType.VOICEMAIL, ps));
                 overrideExtRuleList.Add(newRulesList[newRulesList.Count - 1]);
             }
@@ -963,13 +963,13 @@ This is a list of rules that could not be converted.";
             // If no weekday rule covers that call type, the out-of-hours rule is widened to ALL
             // hours, so calls inside office hours are not left without a rule. The index checks
             // guard the -1 case and stale indexes.
-            if (!awayRWeekdays && newRulesList.Count > officeHrsInternalIdx && officeHrsInternalIdx >= 0 &&
+            if (!awayHasInt && newRulesList.Count > officeHrsInternalIdx && officeHrsInternalIdx >= 0 &&
                 newRulesList[officeHrsInternalIdx].Conditions.Hours.Type != RuleHoursType.ALL)
             {
                 newRulesList[officeHrsInternalIdx].Conditions.Hours = ps.GetRuleHourTypeByType(RuleHoursType.ALL);
             }
 
-            if (!awayROfficeHr && newRulesList.Count > officeHrsExternalIdx && officeHrsExternalIdx >= 0 &&
+            if (!awayHasExt && newRulesList.Count > officeHrsExternalIdx && officeHrsExternalIdx >= 0 &&
                 newRulesList[officeHrsExternalIdx].Conditions.Hours.Type != RuleHoursType.ALL)
             {
                 newRulesList[officeHrsExternalIdx].Conditions.Hours = ps.GetRuleHourTypeByType(RuleHoursType.ALL);
@@ -1194,9 +1194,9 @@ This is a list of rules that could not be converted.";
         {
             try
             {
-                ParkExtension sParkPrm = tenant.CreateParkExtension();
-                sParkPrm.Number = prValue;
-                sParkPrm.Save();
+                ParkExtension parkExt = tenant.CreateParkExtension();
+                parkExt.Number = prValue;
+                parkExt.Save();
             }
             catch (Exception ex)
             {
@@ -1536,7 +1536,7 @@ This is a list of rules that could not be converted.";
                 if (sLocalIPs == null)
                 {
                     sLocalIPs = new List<string>();
-                    List<string> apipaLdi = null;
+                    List<string> apipaIps = null;
                     try
                     {
                         NetworkInterface[] netInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -1552,10 +1552,10 @@ This is a list of rules that could not be converted.";
                                 {
                                     if (unicastAddr.Address.ToString().StartsWith("169"))
                                     {
-                                        if (apipaLdi == null)
-                                            apipaLdi = new List<string>();
+                                        if (apipaIps == null)
+                                            apipaIps = new List<string>();
 
-                                        apipaLdi.Add(unicastAddr.Address.ToString());
+                                        apipaIps.Add(unicastAddr.Address.ToString());
                                     }
                                     else
                                     {
@@ -1581,10 +1581,10 @@ This is a list of rules that could not be converted.";
                                 {
                                     if (ip.ToString().StartsWith("169"))
                                     {
-                                        if (apipaLdi == null)
-                                            apipaLdi = new List<string>();
+                                        if (apipaIps == null)
+                                            apipaIps = new List<string>();
 
-                                        apipaLdi.Add(ip.ToString());
+                                        apipaIps.Add(ip.ToString());
                                     }
                                     else
                                     {
@@ -1595,8 +1595,8 @@ This is a list of rules that could not be converted.";
                         catch { }
                     }
 
-                    if (apipaLdi != null)
-                        sLocalIPs.AddRange(apipaLdi);
+                    if (apipaIps != null)
+                        sLocalIPs.AddRange(apipaIps);
                 }
 
                 return sLocalIPs;
@@ -2277,7 +2277,7 @@ This is a list of rules that could not be converted.";
             }
         }
 
-        private static void BuildExtsDict(TCX.Configuration.Tenant tenant, Dictionary<string, string> provFileName, Dictionary<int, string> dnIdToNo)
+        private static void BuildExtsDict(TCX.Configuration.Tenant tenant, Dictionary<string, string> provFileToNo, Dictionary<int, string> dnIdToNo)
         {
             TCX.Configuration.Extension[] extensions = tenant.GetExtensions();
             TCX.Configuration.DNProperty provFileProp;
@@ -2291,7 +2291,7 @@ This is a list of rules that could not be converted.";
                 {
                     // Keyed by device file name. Extensions without PHDEVFILENAME have no entry,
                     // so their files count as orphaned.
-                    provFileName[provFileProp.Value] = ext.Number; 
+                    provFileToNo[provFileProp.Value] = ext.Number; 
                 }
             }
 

@@ -512,17 +512,17 @@ namespace BackupAndRestoreDb
 			{
 				try
 				{
-					XmlNode namOoe = row.SelectSingleNode("field[@name='name']");
+					XmlNode nameNode = row.SelectSingleNode("field[@name='name']");
 					// A row with no name field is still imported. In that case the acprmset
-					// comparison below reads namOoe.InnerText on a null node when
+					// comparison below reads nameNode.InnerText on a null node when
 					// _ignoreCurrPrompt is set, and the resulting exception is reported through
 					// RecoverParameterError.
-					if (namOoe == null ||
-						(string.Compare(namOoe.InnerText, "version", true) != 0 &&
-						string.Compare(namOoe.InnerText, "build", true) != 0 &&
-						string.Compare(namOoe.InnerText, "apppath", true) != 0 &&
-						string.Compare(namOoe.InnerText, "ivrpromptpath", true) != 0 &&
-						string.Compare(namOoe.InnerText, "webserver", true) != 0))
+					if (nameNode == null ||
+						(string.Compare(nameNode.InnerText, "version", true) != 0 &&
+						string.Compare(nameNode.InnerText, "build", true) != 0 &&
+						string.Compare(nameNode.InnerText, "apppath", true) != 0 &&
+						string.Compare(nameNode.InnerText, "ivrpromptpath", true) != 0 &&
+						string.Compare(nameNode.InnerText, "webserver", true) != 0))
 					{
 						TCX.Configuration.Parameter parameter = TCX.Configuration.PhoneSystem.Root.CreateParameter();
 						FillObjectProperties(parameter, row);
@@ -531,7 +531,7 @@ namespace BackupAndRestoreDb
 							// When the current prompt set is to be ignored, acprmset is forced to
 							// the same folder value that ClearData keeps when it deletes prompt
 							// sets.
-							if (string.Compare(namOoe.InnerText, "acprmset", true) == 0)
+							if (string.Compare(nameNode.InnerText, "acprmset", true) == 0)
 							{
 								parameter.Value = "8210986B-9412-497f-AD77-3A554F4A9BDB";
 							}
@@ -789,19 +789,19 @@ namespace BackupAndRestoreDb
 						XmlNode voipProviderNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='provider']/row[field[@name='fkidgateway']/.='{0}']", idgateway));
 						if (voipProviderNode == null)
 						{
-							int iderIdGateway = int.Parse(idgateway);
+							int gatewayId = int.Parse(idgateway);
 							TCX.Configuration.Gateway gateway = TCX.Configuration.PhoneSystem.Root.CreateGateway();
 							FillObjectProperties(gateway, gatewayRow);
 							// Bindings of type 2 are the inbound parameters and type 1 the
 							// outbound ones, as the two assignments below show.
 							gateway.Codecs = GetGatewayCodecs(gateway, idgateway);
-							gateway.InboundParams = GetGatewayBindings(gateway, iderIdGateway, 2);
-							gateway.OutboundParams = GetGatewayBindings(gateway, iderIdGateway, 1);
+							gateway.InboundParams = GetGatewayBindings(gateway, gatewayId, 2);
+							gateway.OutboundParams = GetGatewayBindings(gateway, gatewayId, 1);
 							// GetGatewaySourceID throws if any of the three source field sets is
 							// missing on the row. That fails the whole gateway.
 							gateway.SourceIdentification = GetGatewaySourceID(gateway, gatewayRow);
 							gateway.Save();
-							Gateways.Add(iderIdGateway, gateway);
+							Gateways.Add(gatewayId, gateway);
 						}
 					}
 					else
@@ -1202,9 +1202,8 @@ namespace BackupAndRestoreDb
 		private void ImportPhoneBook(TCX.Configuration.Tenant defaultTenant)
 		{
 			_form.AddMessToDbListView("Importing phonebook entries...");
-			// The variable is named for holidays but holds phonebook rows.
-			XmlNodeList holidayRows = xmlDoc.SelectNodes("doc/data/Db/table[@name='phonebook']/row");
-			foreach (XmlNode phonebookRow in holidayRows)
+			XmlNodeList phonebookRows = xmlDoc.SelectNodes("doc/data/Db/table[@name='phonebook']/row");
+			foreach (XmlNode phonebookRow in phonebookRows)
 			{
 				try
 				{
@@ -1377,7 +1376,7 @@ namespace BackupAndRestoreDb
 						XmlNode inboundruleNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='inboundrule']/row[field[@name='idinboundrule']/.='{0}']", fkidinboundruleNode.InnerText));
 						if (inboundruleNode != null)
 						{
-							ImportExternalLineForwards(externalLine, inboundruleNode, (List<TCX.Configuration.ExternalLineRule>)routingRules);
+							ImportExternalLineForwards(externalLine, inboundruleNode, routingRules);
 						}
 						XmlNode gatewayNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='externalline']/row[field[@name='idexternalline']/.='{0}']/field[@name='fkidgateway']", idExternalLine));
 						ImportExternalLineDIDRules(externalLine, xmlDoc.SelectNodes(String.Format("doc/data/Db/table[@name='inboundruledid']/row[field[@name='fkidgateway']/.='{0}']", gatewayNode.InnerText)), routingRules, DID);
@@ -1387,7 +1386,7 @@ namespace BackupAndRestoreDb
 						// gives an empty string.
 						if (routingRules.Count > 0)
 						{
-							externalLine.RoutingRules = (TCX.Configuration.ExternalLineRule[])routingRules.ToArray();
+							externalLine.RoutingRules = routingRules.ToArray();
 							string allDIDsAsString = String.Empty;
 
 							foreach (string didEntry in DID)
@@ -1839,20 +1838,20 @@ namespace BackupAndRestoreDb
 			}
 			externalLineIDs.Sort();
 
-			List<TCX.Configuration.ExternalLine> number = new List<TCX.Configuration.ExternalLine>();
+			List<TCX.Configuration.ExternalLine> lines = new List<TCX.Configuration.ExternalLine>();
 
 			foreach (_Member d in externalLineIDs)
 			{
 				if (ExternalLines.ContainsKey(d.iddn))
 				{
-					number.Add(ExternalLines[d.iddn]);
+					lines.Add(ExternalLines[d.iddn]);
 				}
 				else
 				{
 					this._form.AddMessToDbListView(String.Format("Warning: External line rule (rule2line) points to inexistent external line with ID {0}. Outbound rule link has been omitted.", d.iddn));
 				}
 			}
-			r.ExternalLines = number.ToArray();
+			r.ExternalLines = lines.ToArray();
 		}
 
 		/// <summary>
@@ -1999,17 +1998,17 @@ namespace BackupAndRestoreDb
 			XmlNode iddnNode = row.SelectSingleNode("field[@name='fkiddn']");
 			if (iddnNode != null)
 			{
-				XmlNode idextensionNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
-				if (idextensionNode != null)
+				XmlNode numberNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
+				if (numberNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import extension '{0}'.", idextensionNode.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import extension '{0}'.", numberNode.InnerText));
 				}
 				else
 				{
-					XmlNode idextensionNode2 = row.SelectSingleNode("field[@name='idextension']");
-					if (idextensionNode2 != null)
+					XmlNode idextensionNode = row.SelectSingleNode("field[@name='idextension']");
+					if (idextensionNode != null)
 					{
-						_form.AddMessToDbListView(String.Format("Error: Failed to import extension with ID: {0}", idextensionNode2.InnerText));
+						_form.AddMessToDbListView(String.Format("Error: Failed to import extension with ID: {0}", idextensionNode.InnerText));
 					}
 					else
 					{
@@ -2019,10 +2018,10 @@ namespace BackupAndRestoreDb
 			}
 			else
 			{
-				XmlNode idextensionNode2 = row.SelectSingleNode("field[@name='idextension']");
-				if (idextensionNode2 != null)
+				XmlNode idextensionNode = row.SelectSingleNode("field[@name='idextension']");
+				if (idextensionNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import extension with ID: {0}", idextensionNode2.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import extension with ID: {0}", idextensionNode.InnerText));
 				}
 				else
 				{
@@ -2050,11 +2049,11 @@ namespace BackupAndRestoreDb
 					XmlNode iddnNode = faxExtensionRow.SelectSingleNode("field[@name='fkiddn']");
 					if (iddnNode != null)
 					{
-						int iderIddn = int.Parse(iddnNode.InnerText);
+						int iddn = int.Parse(iddnNode.InnerText);
 						TCX.Configuration.FaxExtension newFaxExtension = defaultTenant.CreateFaxExtension();
 						FillObjectProperties(newFaxExtension, faxExtensionRow);
 						newFaxExtension.Save();
-						DNs.Add(iderIddn, newFaxExtension);
+						DNs.Add(iddn, newFaxExtension);
 					}
 					else
 					{
@@ -2073,11 +2072,11 @@ namespace BackupAndRestoreDb
 			XmlNode iddnNode = row.SelectSingleNode("field[@name='fkiddn']");
 			if (iddnNode != null)
 			{
-				XmlNode idextensionNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']",
+				XmlNode numberNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']",
 								iddnNode.InnerText));
-				if (idextensionNode != null)
+				if (numberNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import fax extension '{0}'.", idextensionNode.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import fax extension '{0}'.", numberNode.InnerText));
 				}
 				else
 				{
@@ -2120,11 +2119,11 @@ namespace BackupAndRestoreDb
 					XmlNode iddnNode = parkExtensionRow.SelectSingleNode("field[@name='fkiddn']");
 					if (iddnNode != null)
 					{
-						int iderIddn = int.Parse(iddnNode.InnerText);
+						int iddn = int.Parse(iddnNode.InnerText);
 						TCX.Configuration.ParkExtension newParkExtension = defaultTenant.CreateParkExtension();
 						FillObjectProperties(newParkExtension, parkExtensionRow);
 						newParkExtension.Save();
-						DNs.Add(iderIddn, newParkExtension);
+						DNs.Add(iddn, newParkExtension);
 					}
 					else
 					{
@@ -2143,11 +2142,11 @@ namespace BackupAndRestoreDb
 			XmlNode iddnNode = row.SelectSingleNode("field[@name='fkiddn']");
 			if (iddnNode != null)
 			{
-				XmlNode idextensionNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']",
+				XmlNode numberNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']",
 								iddnNode.InnerText));
-				if (idextensionNode != null)
+				if (numberNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import park extension '{0}'.", idextensionNode.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import park extension '{0}'.", numberNode.InnerText));
 				}
 				else
 				{
@@ -2190,11 +2189,11 @@ namespace BackupAndRestoreDb
 					XmlNode iddnNode = specialExtensionRow.SelectSingleNode("field[@name='fkiddn']");
 					if (iddnNode != null)
 					{
-						int iderIddn = int.Parse(iddnNode.InnerText);
+						int iddn = int.Parse(iddnNode.InnerText);
 						TCX.Configuration.SpecialMenu newSpecExtension = defaultTenant.CreateSpecialMenu();
 						FillObjectProperties(newSpecExtension, specialExtensionRow);
 						newSpecExtension.Save();
-						DNs.Add(iderIddn, newSpecExtension);
+						DNs.Add(iddn, newSpecExtension);
 					}
 					else
 					{
@@ -2213,10 +2212,10 @@ namespace BackupAndRestoreDb
 			XmlNode iddnNode = row.SelectSingleNode("field[@name='fkiddn']");
 			if (iddnNode != null)
 			{
-				XmlNode idextensionNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
-				if (idextensionNode != null)
+				XmlNode numberNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
+				if (numberNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import special menu '{0}'.", idextensionNode.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import special menu '{0}'.", numberNode.InnerText));
 				}
 				else
 				{
@@ -2259,12 +2258,12 @@ namespace BackupAndRestoreDb
 					XmlNode iddnNode = conferenceplaceExtensionRow.SelectSingleNode("field[@name='fkiddn']");
 					if (iddnNode != null)
 					{
-						int iderIddn = int.Parse(iddnNode.InnerText);
+						int iddn = int.Parse(iddnNode.InnerText);
 						TCX.Configuration.ConferencePlaceExtension newConfPlExtension = defaultTenant.CreateConferencePlaceExtension();
 						FillObjectProperties(newConfPlExtension, conferenceplaceExtensionRow);
 
 						newConfPlExtension.Save();
-						DNs.Add(iderIddn, newConfPlExtension);
+						DNs.Add(iddn, newConfPlExtension);
 					}
 					else
 					{
@@ -2283,10 +2282,10 @@ namespace BackupAndRestoreDb
 			XmlNode iddnNode = row.SelectSingleNode("field[@name='fkiddn']");
 			if (iddnNode != null)
 			{
-				XmlNode idextensionNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
-				if (idextensionNode != null)
+				XmlNode numberNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='dn']/row[field[@name='iddn']/.='{0}']/field[@name='value']", iddnNode.InnerText));
+				if (numberNode != null)
 				{
-					_form.AddMessToDbListView(String.Format("Error: Failed to import conference place extension '{0}'.", idextensionNode.InnerText));
+					_form.AddMessToDbListView(String.Format("Error: Failed to import conference place extension '{0}'.", numberNode.InnerText));
 				}
 				else
 				{
@@ -2732,10 +2731,10 @@ namespace BackupAndRestoreDb
 		/// Unlike queue members, incomplete rows and unknown DN IDs are skipped without any message
 		/// or count.
 		/// </summary>
-		private void ImportRingGroupMembers(TCX.Configuration.RingGroup q, int idqueue)
+		private void ImportRingGroupMembers(TCX.Configuration.RingGroup ringGroup, int idringGroup)
 		{
 			List<_Member> members = new List<_Member>();
-			XmlNodeList memberRows = xmlDoc.SelectNodes(String.Format("doc/data/Db/table[@name='ringgroup2dn']/row[field[@name='fkidringgroup']/.='{0}']", idqueue));
+			XmlNodeList memberRows = xmlDoc.SelectNodes(String.Format("doc/data/Db/table[@name='ringgroup2dn']/row[field[@name='fkidringgroup']/.='{0}']", idringGroup));
 			foreach (XmlNode memberRow in memberRows)
 			{
 				XmlNode fkiddn = memberRow.SelectSingleNode("field[@name='fkiddn']");
@@ -2748,20 +2747,20 @@ namespace BackupAndRestoreDb
 			}
 			members.Sort();
 
-			List<TCX.Configuration.DN> pPTmembers = new List<TCX.Configuration.DN>();
+			List<TCX.Configuration.DN> membs = new List<TCX.Configuration.DN>();
 
 			foreach (_Member d in members)
 			{
 				if (DNs.ContainsKey(d.iddn))
 				{
-					pPTmembers.Add(DNs[d.iddn]);
+					membs.Add(DNs[d.iddn]);
 				}
 			}
 
-			if (pPTmembers.Count > 0)
+			if (membs.Count > 0)
 			{
-				q.Members = pPTmembers.ToArray();
-				q.Save();
+				ringGroup.Members = membs.ToArray();
+				ringGroup.Save();
 			}
 		}
 
@@ -2783,8 +2782,8 @@ namespace BackupAndRestoreDb
 					XmlNode ivrnameNode = ivrRow.SelectSingleNode("field[@name='name']");
 					if (idivrNode != null && fkiddnNode != null && ivrnameNode != null)
 					{
-						int iderivr = int.Parse(idivrNode.InnerText);
-						int idderfk = int.Parse(fkiddnNode.InnerText);
+						int idivr = int.Parse(idivrNode.InnerText);
+						int iddn = int.Parse(fkiddnNode.InnerText);
 						TCX.Configuration.IVR ivr = defaultTenant.CreateIVR();
 
 						// PromptFilename starts empty so that the Path.GetFileName call below
@@ -2796,7 +2795,7 @@ namespace BackupAndRestoreDb
 
 						// find no parent node in table 'ivrmenuitem'
 						XmlNode menuitemNode = xmlDoc.SelectSingleNode(String.Format("doc/data/Db/table[@name='ivrmenuitem']/row[field[@name='fkidivr']/.='{0}' and field[@name='fkidivrmenuitem']/.='null']/field[@name='idivrmenuitem']",
-																			iderivr));
+																			idivr));
 						if (menuitemNode != null)
 						{
 							// there should be e matching row in table ivrmimenu
@@ -2853,8 +2852,8 @@ namespace BackupAndRestoreDb
 
 						// The IVR goes into both maps only after Save. A failed IVR is therefore
 						// neither a forwarding target nor processed in the later IVR steps.
-						IVRs.Add(iderivr, ivr);
-						DNs.Add(idderfk, ivr);
+						IVRs.Add(idivr, ivr);
+						DNs.Add(iddn, ivr);
 					}
 					else if (idivrNode == null)
 					{
@@ -2951,7 +2950,7 @@ namespace BackupAndRestoreDb
 					// built. Otherwise the defaults written by WriteExtAdditData stay in place.
 					if (routingRules.Count > 0)
 					{
-						extension.ForwardingRules = (TCX.Configuration.ExtensionRule[])routingRules.ToArray();
+						extension.ForwardingRules = routingRules.ToArray();
 						extension.Save();
 					}
 				}
@@ -2962,7 +2961,7 @@ namespace BackupAndRestoreDb
 			}
 		}
 
-		private void RecoverExtensionForwardError(Exception e, TCX.Configuration.Extension @extension)
+		private void RecoverExtensionForwardError(Exception e, TCX.Configuration.Extension extension)
 		{
 			_form.AddMessToDbListView(String.Format("Error: Failed to import extension forwarding rules for extension '{0}'.", extension.Number));
 			_form.AddMessToDbListView(String.Format("Reason: {0}", e.Message));
@@ -3210,15 +3209,15 @@ namespace BackupAndRestoreDb
 							TCX.Configuration.IVRForward forward = ivr.CreateIVRForward();
 							forward.Number = byte.Parse(codeNode.InnerText);
 							forward.ForwardType = TCX.Configuration.IVRForwardType.DND;
-							int iderId = int.Parse(idNode.InnerText);
+							int idivrmenuitem = int.Parse(idNode.InnerText);
 
 							// The first lookup that finds a row ends the search, even when its
 							// target is missing. Such an option keeps the DND type, and a warning
 							// is logged.
-							if (!ImportIVRForwardsDN(iderId, forward, ivr) &&
-								!ImportIVRForwardsVoiceMail(iderId, forward, ivr))
+							if (!ImportIVRForwardsDN(idivrmenuitem, forward, ivr) &&
+								!ImportIVRForwardsVoiceMail(idivrmenuitem, forward, ivr))
 							{
-								ImportIVRForwardsCallByName(iderId, forward);
+								ImportIVRForwardsCallByName(idivrmenuitem, forward);
 							}
 							routingRules.Add(forward);
 						}
@@ -3234,7 +3233,7 @@ namespace BackupAndRestoreDb
 
 					if (routingRules.Count > 0)
 					{
-						ivr.Forwards = (TCX.Configuration.IVRForward[])routingRules.ToArray();
+						ivr.Forwards = routingRules.ToArray();
 						ivr.Save();
 					}
 				}
@@ -3791,10 +3790,10 @@ namespace BackupAndRestoreDb
 				// Only the first tenant's properties are kept, and only the first entry for each
 				// name.
 				TCX.Configuration.TenantProperty[] tprops = tTenants[0].GetProperties();
-				foreach (TCX.Configuration.TenantProperty pDel in tprops)
+				foreach (TCX.Configuration.TenantProperty prop in tprops)
 				{
-					if (!_tenantPropDict.ContainsKey(pDel.Name))
-						_tenantPropDict.Add(pDel.Name, pDel);
+					if (!_tenantPropDict.ContainsKey(prop.Name))
+						_tenantPropDict.Add(prop.Name, prop);
 				}
 			}
 

@@ -2269,14 +2269,14 @@ namespace BackupAndRestoreDb
         void ReadPhBookEntries(XmlNode rootNode, DN dnObj)
         {
             Log.Info("Begin read phone book entries");
-            XmlNodeList propNodeList = rootNode.SelectNodes("PhoneBookEntries/PhoneBookEntry");
+            XmlNodeList entryNodeList = rootNode.SelectNodes("PhoneBookEntries/PhoneBookEntry");
             PhoneBookEntry phBookEntry;
-            foreach (XmlNode propNode in propNodeList)
+            foreach (XmlNode entryNode in entryNodeList)
             {
                 try
                 {
                     phBookEntry = dnObj.CreatePhoneBookEntry();
-                    ReadClassObject(propNode, phBookEntry);
+                    ReadClassObject(entryNode, phBookEntry);
 
                     phBookEntry.Save();
                 }
