@@ -41,7 +41,7 @@ namespace BackupAndRestoreDb
        [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileSectionA")]
         public static extern int GetPrivateProfileSection(string lpAppName, byte[] lpReturnedString, int nSize, string filePath);
         [DllImport("kernel32.dll", EntryPoint = "WritePrivateProfileSectionA")]
-        public static extern bool WritePrivateProfileSection(string lpAppName, byte[] lpReturnedString, string filePath);
+        public static extern bool WritePrivateProfileSection(string lpAppName, byte[] lpString, string filePath);
         [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileSectionNamesA")]
         static extern int GetPrivateProfileSectionNames(byte[] lpszReturnBuffer, int nSize, string filePath);
         [DllImport("kernel32.dll", EntryPoint = "WritePrivateProfileStringA")]

@@ -123,14 +123,14 @@ namespace BackupAndRestoreDb
         /// </summary>
         static string WriteExtraLogging()
         {
-            string filePath = Path.Combine(Path.GetTempPath(), "SOLLAVEXExtraLogging");
+            string logDir = Path.Combine(Path.GetTempPath(), "SOLLAVEXExtraLogging");
             try
             {
                 // The fixed temp folder is wiped first, so only files from the latest run remain
                 // in it.
-                if (Directory.Exists(filePath))
-                    Directory.Delete(filePath, true);
-                Directory.CreateDirectory(filePath);
+                if (Directory.Exists(logDir))
+                    Directory.Delete(logDir, true);
+                Directory.CreateDirectory(logDir);
             }
             catch (Exception ex)
             {
@@ -145,7 +145,7 @@ namespace BackupAndRestoreDb
                 try
                 {
                     // The stamp has a two-digit year and goes down to the second.
-                    wr = new StreamWriter(Path.Combine(filePath, string.Format("sollavexCustomNetStat_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
+                    wr = new StreamWriter(Path.Combine(logDir, string.Format("sollavexCustomNetStat_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
                     WriteCustomNetStatInfo(wr);
                 }
                 catch (Exception ex)
@@ -167,7 +167,7 @@ namespace BackupAndRestoreDb
             {
                 try
                 {
-                    wr = new StreamWriter(Path.Combine(filePath, string.Format("sollavexSystemNetStat_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
+                    wr = new StreamWriter(Path.Combine(logDir, string.Format("sollavexSystemNetStat_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
                     wr.Write(GetInfo("netstat", "-ano"));
                 }
                 catch (Exception ex)
@@ -187,7 +187,7 @@ namespace BackupAndRestoreDb
             {
                 try
                 {
-                    wr = new StreamWriter(Path.Combine(filePath, string.Format("sollavexIPConfig_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
+                    wr = new StreamWriter(Path.Combine(logDir, string.Format("sollavexIPConfig_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
                     wr.Write(GetInfo("ipconfig", "/all"));
                 }
                 catch (Exception ex)
@@ -207,7 +207,7 @@ namespace BackupAndRestoreDb
             {
                 try
                 {
-                    wr = new StreamWriter(Path.Combine(filePath, string.Format("sollavexRoutePrint_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
+                    wr = new StreamWriter(Path.Combine(logDir, string.Format("sollavexRoutePrint_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
                     wr.Write(GetInfo("route", "print"));
                 }
                 catch (Exception ex)
@@ -228,7 +228,7 @@ namespace BackupAndRestoreDb
             {
                 try
                 {
-                    wr = new StreamWriter(Path.Combine(filePath, string.Format("sollavexRunningProcesses_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
+                    wr = new StreamWriter(Path.Combine(logDir, string.Format("sollavexRunningProcesses_{0}.txt", DateTime.Now.ToString("yyMMddHHmmss"))));
                     wr.WriteLine("Running Processes");
                     wr.WriteLine();
                     wr.WriteLine("  Process Name                        Window Title                       ID    Ses ID     Thread Count  Virtual Mem Size   Working Set Start Time              HandleCount   Base Priority");
@@ -289,7 +289,7 @@ namespace BackupAndRestoreDb
                     wr.Close();
             }
 
-            return filePath;
+            return logDir;
         }
         /// <summary>
         /// Runs the command with no shell and no window, and returns its whole standard output. The
